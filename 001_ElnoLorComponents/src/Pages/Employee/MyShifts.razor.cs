@@ -1,0 +1,401 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using ElnoLor.Services;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace ElnoLor.Components.Pages.Employee;
+
+/// <summary>
+/// Employee view of the last four published weeks. Each week is shown either as the caller's own
+/// shift list or as the full staff-by-day grid, depending on showAll.
+/// </summary>
+[LayoutAttribute(typeof(Layout.EmployeeLayout))]
+[Route("/employee/shifts")]
+public class MyShifts : LocalizedComponentBase
+{
+    [Inject] private IAuthService Auth { get; set; } = default!;
+    [Inject] private IHttpClientFactory HttpFactory { get; set; } = default!;
+
+    private bool isLoading = true;
+    private string errorMessage = "";
+    private List<string> weekStarts = new();
+    /// <summary>
+    /// Rows arrive in API order. Each view sorts or pivots them at render time.
+    /// </summary>
+    private record WeekData(string WeekStart, DateTimeOffset PublishedAt, List<RotaRowItem> Rows);
+    private List<WeekData> weeks = new();
+    private record RotaRowItem(string Day, string EmployeeID, string StaffName, string StartTime, string EndTime, string Role);
+
+    /// <summary>
+    /// Array order sets the grid column order and the sort rank used by DayOrder. Each entry is
+    /// used as a localizer key and is compared exactly, case-sensitive, against the API's day
+    /// strings.
+    /// </summary>
+    private static readonly string[] DayNames = { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" };
+
+    // "My" view (my own shifts only) vs "Rota" view (everyone's shifts).
+    private bool showAll = false;
+
+    // The logged-in employee's local ID, used to highlight their own
+    // row in the full-rota grid. Null if not yet loaded (treated as simply
+    // no highlight).
+    private string? myEmployeeLocalId;
+
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        // Sequence numbers are fixed per source position, including inside loops, so the renderer
+        // can diff repeated elements. Computing them at runtime would break diffing.
+        __builder.OpenComponent<PageTitle>(0);
+        __builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddMarkupContent(2, "My Shifts — ElnoLor")));
+        __builder.CloseComponent();
+
+        __builder.OpenElement(4, "div");
+        __builder.AddAttribute(5, "class", "employee-page");
+
+        // Header: title, subtitle and the My / Rota toggle
+        __builder.OpenElement(6, "div");
+        __builder.AddAttribute(7, "class", "d-flex align-items-start justify-content-between flex-wrap gap-2 mb-4");
+        __builder.OpenElement(8, "div");
+        __builder.OpenElement(9, "h1");
+        __builder.AddAttribute(10, "class", "h4 mb-1");
+        __builder.AddContent(11, showAll ? Localizer.T("MyShiftsFullRota") : Localizer.T("MyShiftsTitle"));
+        __builder.CloseElement();
+        __builder.OpenElement(13, "p");
+        __builder.AddAttribute(14, "class", "text-muted mb-0");
+        __builder.AddContent(15, showAll ? Localizer.T("MyShiftsFullRotaSubtitle") : Localizer.T("MyShiftsSubtitle"));
+        __builder.CloseElement();
+        __builder.CloseElement();
+
+        __builder.OpenElement(17, "div");
+        __builder.AddAttribute(18, "class", "btn-group");
+        __builder.AddAttribute(19, "role", "group");
+        __builder.AddAttribute(20, "aria-label", Localizer.T("MyShiftsRotaViewAriaLabel"));
+        __builder.OpenElement(21, "button");
+        __builder.AddAttribute(22, "type", "button");
+        __builder.AddAttribute(23, "class", "btn btn-sm " + (!showAll ? "btn-primary" : "btn-outline-secondary"));
+        __builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(false)));
+        __builder.AddContent(25, Localizer.T("MyShiftsTitle"));
+        __builder.CloseElement();
+        __builder.OpenElement(27, "button");
+        __builder.AddAttribute(28, "type", "button");
+        __builder.AddAttribute(29, "class", "btn btn-sm " + (showAll ? "btn-primary" : "btn-outline-secondary"));
+        __builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(true)));
+        __builder.AddContent(31, Localizer.T("MyShiftsFullRota"));
+        __builder.CloseElement();
+        __builder.CloseElement();
+        __builder.CloseElement();
+
+        // Loading takes precedence over an error, and an error takes precedence over the
+        // empty-weeks message.
+        if (isLoading)
+        {
+            __builder.OpenElement(32, "p");
+            __builder.AddAttribute(33, "class", "text-muted");
+            __builder.AddContent(34, Localizer.T("Loading"));
+            __builder.CloseElement();
+        }
+        else if (!string.IsNullOrEmpty(errorMessage))
+        {
+            __builder.OpenElement(35, "div");
+            __builder.AddAttribute(36, "class", "alert alert-warning");
+            __builder.AddContent(37, errorMessage);
+            __builder.CloseElement();
+        }
+        else if (weeks.Count == 0)
+        {
+            __builder.OpenElement(38, "p");
+            __builder.AddAttribute(39, "class", "text-muted");
+            __builder.AddContent(40, Localizer.T("MyShiftsNoPublishedRotas"));
+            __builder.CloseElement();
+        }
+        else
+        {
+            foreach (var week in weeks)
+            {
+                __builder.OpenElement(41, "div");
+                __builder.AddAttribute(42, "class", "card mb-3 p-3");
+                __builder.OpenElement(43, "h2");
+                __builder.AddAttribute(44, "class", "h6 mb-2 text-muted");
+                __builder.AddContent(45, Localizer.T("WeekOf", FormatWeekLabel(week.WeekStart)));
+                __builder.CloseElement();
+
+                if (week.Rows.Count == 0)
+                {
+                    __builder.OpenElement(46, "p");
+                    __builder.AddAttribute(47, "class", "text-muted mb-0");
+                    // An empty week means different things per view: nobody is rostered, or only
+                    // the caller is not.
+                    __builder.AddContent(48, showAll ? Localizer.T("MyShiftsNoShiftsPublished") : Localizer.T("MyShiftsNotScheduled"));
+                    __builder.CloseElement();
+                }
+                else if (showAll)
+                {
+                    // Full rota: staff rows x day columns
+                    __builder.OpenElement(49, "div");
+                    __builder.AddAttribute(50, "class", "table-responsive");
+                    __builder.OpenElement(51, "table");
+                    __builder.AddAttribute(52, "class", "table table-sm table-bordered align-middle mb-0");
+                    __builder.OpenElement(53, "thead");
+                    __builder.OpenElement(54, "tr");
+                    __builder.OpenElement(55, "th");
+                    __builder.AddContent(56, Localizer.T("StaffName"));
+                    __builder.CloseElement();
+                    foreach (var dayName in DayNames)
+                    {
+                        __builder.OpenElement(57, "th");
+                        __builder.AddContent(58, Localizer.T(dayName));
+                        __builder.CloseElement();
+                    }
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+
+                    __builder.OpenElement(60, "tbody");
+                    foreach (var (employeeId, staffName) in GetGridStaff(week.Rows))
+                    {
+                        // Parsed IDs are never null because missing values become "". So a null
+                        // myEmployeeLocalId matches no row and nothing is highlighted.
+                        bool isMe = employeeId == myEmployeeLocalId;
+                        __builder.OpenElement(61, "tr");
+                        __builder.AddAttribute(62, "class", isMe ? "employee-my-row" : "");
+                        __builder.OpenElement(63, "td");
+                        __builder.AddAttribute(64, "class", "fw-semibold");
+                        __builder.AddContent(65, staffName);
+                        if (isMe)
+                        {
+                            __builder.OpenElement(66, "span");
+                            __builder.AddAttribute(67, "class", "badge bg-primary ms-1");
+                            __builder.AddAttribute(68, "style", "font-size:0.7rem;");
+                            __builder.AddContent(69, Localizer.T("You"));
+                            __builder.CloseElement();
+                        }
+                        __builder.CloseElement();
+
+                        foreach (var dayName in DayNames)
+                        {
+                            // A row whose Day is not in DayNames never lands in any cell, so the
+                            // grid omits it. The My view still lists it.
+                            var cellRows = GetCellRows(week.Rows, employeeId, dayName);
+                            __builder.OpenElement(70, "td");
+                            if (cellRows.Count == 0)
+                            {
+                                __builder.AddMarkupContent(71, "<span class=\"text-muted\">—</span>");
+                            }
+                            else
+                            {
+                                foreach (var shift in cellRows)
+                                {
+                                    __builder.OpenElement(72, "div");
+                                    __builder.AddAttribute(73, "class", "mb-1");
+                                    __builder.AddContent(74, shift.StartTime);
+                                    __builder.AddMarkupContent(75, "–");
+                                    __builder.AddContent(76, shift.EndTime);
+                                    if (!string.IsNullOrEmpty(shift.Role))
+                                    {
+                                        __builder.OpenElement(77, "div");
+                                        __builder.AddAttribute(78, "class", "text-muted");
+                                        __builder.AddAttribute(79, "style", "font-size:0.7rem;");
+                                        __builder.AddContent(80, shift.Role);
+                                        __builder.CloseElement();
+                                    }
+                                    __builder.CloseElement();
+                                }
+                            }
+                            __builder.CloseElement();
+                        }
+                        __builder.CloseElement();
+                    }
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+                }
+                else
+                {
+                    // My shifts: one row per shift, ordered by day then start time
+                    __builder.OpenElement(81, "table");
+                    __builder.AddAttribute(82, "class", "table table-sm mb-0");
+                    __builder.OpenElement(83, "thead");
+                    __builder.OpenElement(84, "tr");
+                    __builder.OpenElement(85, "th");
+                    __builder.AddContent(86, Localizer.T("Day"));
+                    __builder.CloseElement();
+                    __builder.OpenElement(88, "th");
+                    __builder.AddContent(89, Localizer.T("Start"));
+                    __builder.CloseElement();
+                    __builder.OpenElement(91, "th");
+                    __builder.AddContent(92, Localizer.T("End"));
+                    __builder.CloseElement();
+                    __builder.OpenElement(94, "th");
+                    __builder.AddContent(95, Localizer.T("Role"));
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+
+                    __builder.OpenElement(97, "tbody");
+                    // StartTime is ordered as a plain string, so this is chronological only for
+                    // zero-padded times. Ordinal comparison puts "13:00" before "9:00".
+                    foreach (var shift in week.Rows.OrderBy(r => DayOrder(r.Day)).ThenBy(r => r.StartTime))
+                    {
+                        __builder.OpenElement(98, "tr");
+                        __builder.OpenElement(99, "td");
+                        __builder.AddContent(100, Localizer.T(shift.Day));
+                        __builder.CloseElement();
+                        __builder.OpenElement(102, "td");
+                        __builder.AddContent(103, shift.StartTime);
+                        __builder.CloseElement();
+                        __builder.OpenElement(105, "td");
+                        __builder.AddContent(106, shift.EndTime);
+                        __builder.CloseElement();
+                        __builder.OpenElement(108, "td");
+                        __builder.AddContent(109, string.IsNullOrEmpty(shift.Role) ? "—" : shift.Role);
+                        __builder.CloseElement();
+                        __builder.CloseElement();
+                    }
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+                }
+                __builder.CloseElement();
+            }
+        }
+        __builder.CloseElement();
+    }
+
+    /// <summary>
+    /// Rank 0–6 for known days, for example "Wednesday" gives 2. Any unrecognised day gets 99, so
+    /// it sorts after Sunday instead of failing.
+    /// </summary>
+    private static int DayOrder(string day)
+    {
+        int index = Array.IndexOf(DayNames, day);
+        return index < 0 ? 99 : index;
+    }
+
+    // Pivots raw rows into a staff-row x day-column grid for the full-rota view.
+    // One entry per distinct staff (EmployeeID, StaffName), ordered by name.
+    private static IEnumerable<(string EmployeeID, string StaffName)> GetGridStaff(List<RotaRowItem> rows) =>
+        rows.Select(r => (r.EmployeeID, r.StaffName)).Distinct().OrderBy(s => s.StaffName, StringComparer.OrdinalIgnoreCase);
+
+    private static List<RotaRowItem> GetCellRows(List<RotaRowItem> rows, string employeeId, string day) =>
+        rows.Where(r => r.EmployeeID == employeeId && r.Day == day).ToList();
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        // Loading starts only after the first render. That render therefore always shows the
+        // loading text.
+        if (!firstRender) return;
+
+        myEmployeeLocalId = await Auth.GetEmployeeLocalIdAsync();
+        await LoadShiftsAsync();
+        // OnAfterRenderAsync does not re-render on its own, so the loaded data needs this explicit
+        // call to appear.
+        StateHasChanged();
+    }
+
+    // Toggles between "My" and "Rota" views, refetching the published rota
+    // data (/rotas/{weekStart} with viewAll flips the grid to
+    // everyone's shifts instead of just the asker's mapped identity).
+    // Re-discovering available week starts (LoadShiftsAsync) is skipped on
+    // toggle - only the published data itself differs between the views.
+    private async Task SetView(bool all)
+    {
+        // Clicking the already active button does nothing and triggers no refetch.
+        if (showAll == all) return;
+        showAll = all;
+        // Clearing first stops the previous view's weeks from mixing with the refetched ones,
+        // because LoadRotaDataAsync only appends.
+        weeks.Clear();
+        isLoading = true;
+        // Renders the loading state before the awaited fetch starts.
+        StateHasChanged();
+        try
+        {
+            await LoadRotaDataAsync();
+        }
+        catch { errorMessage = Localizer.T("ConnectionError"); }
+        finally { isLoading = false; }
+        StateHasChanged();
+    }
+
+    private async Task LoadShiftsAsync()
+    {
+        try
+        {
+            var token = await Auth.GetAccessTokenAsync();
+            if (token is null) { errorMessage = Localizer.T("NotSignedIn"); return; }
+
+            var client = HttpFactory.CreateClient("ElnoLorApi");
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            // Find available weeks (most recent first)
+            var weeksResp = await client.GetAsync("rotas/weeks");
+            // A non-success here ends loading with an error. The finally block still clears
+            // isLoading after this return.
+            if (!weeksResp.IsSuccessStatusCode) { errorMessage = Localizer.T("MyShiftsLoadError"); return; }
+
+            var weeksJson = await weeksResp.Content.ReadAsStringAsync();
+            using var weeksDoc = JsonDocument.Parse(weeksJson);
+            weekStarts = weeksDoc.RootElement.EnumerateArray()
+                .Select(e => e.GetProperty("weekStart").GetString() ?? "")
+                .Where(s => !string.IsNullOrEmpty(s))
+                .OrderByDescending(s => s)
+                .Take(4) // Show last 4 published weeks
+                .ToList();
+
+            await LoadRotaDataAsync();
+        }
+        catch { errorMessage = Localizer.T("ConnectionError"); }
+        finally { isLoading = false; }
+    }
+
+    // Fetches published rota data for each week in weekStarts, using the
+    // current view mode (My vs full Rota) for the query shape.
+    private async Task LoadRotaDataAsync()
+    {
+        var token = await Auth.GetAccessTokenAsync();
+        // Without a token nothing is fetched. weeks stays empty and the page shows the
+        // no-published-rotas message.
+        if (token is null) return;
+
+        var client = HttpFactory.CreateClient("ElnoLorApi");
+        // CreateClient returns a fresh HttpClient on each call, so setting this default header
+        // affects only this load.
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+        // Cards are appended in weekStarts order, which keeps them newest-first.
+        foreach (var weekStart in weekStarts)
+        {
+            var url = showAll ? $"rotas/{weekStart}?viewAll=true" : $"rotas/{weekStart}";
+            var detailResp = await client.GetAsync(url);
+            // A failed week is skipped with no error, so fewer cards appear.
+            if (!detailResp.IsSuccessStatusCode) continue;
+
+            var detailJson = await detailResp.Content.ReadAsStringAsync();
+            using var doc = JsonDocument.Parse(detailJson);
+            var root = doc.RootElement;
+            // A missing publishedAt, rows, day, startTime or endTime throws to the caller's catch.
+            // Weeks already added before the failing one stay in the list.
+            var publishedAt = root.GetProperty("publishedAt").GetDateTimeOffset();
+            var rows = root.GetProperty("rows").EnumerateArray()
+                .Select(r => new RotaRowItem(
+                    r.GetProperty("day").GetString() ?? "",
+                    // Optional in the "My" view contract, always present in full-rota view.
+                    r.TryGetProperty("employeeID", out var empEl) ? (empEl.GetString() ?? "") : "",
+                    r.TryGetProperty("staffName", out var nameEl) ? (nameEl.GetString() ?? "") : "",
+                    r.GetProperty("startTime").GetString() ?? "",
+                    r.GetProperty("endTime").GetString() ?? "",
+                    r.TryGetProperty("role", out var el) ? (el.GetString() ?? "") : ""))
+                .ToList();
+
+            weeks.Add(new WeekData(weekStart, publishedAt, rows));
+        }
+    }
+
+    private string FormatWeekLabel(string weekStart)
+    {
+        // A value that does not parse as a date is shown exactly as received.
+        if (!DateOnly.TryParse(weekStart, out var d)) return weekStart;
+        return d.ToString("dd MMM yyyy", Localizer.Culture);
+    }
+}
