@@ -1,0 +1,17 @@
+using ElnoLor.App;
+using ElnoLor.Services;
+
+// The host plays the part of the MAUI BlazorWebView: it serves the components with interactive
+// server rendering.
+var builder = WebApplication.CreateBuilder(args);
+// dotnet run starts in Production, where the referenced projects' static assets are otherwise not served.
+builder.WebHost.UseStaticWebAssets();
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddElnoLor(builder.Configuration);
+
+var app = builder.Build();
+app.UseAntiforgery();
+app.MapStaticAssets();
+app.MapRazorComponents<App>().AddInteractiveServerRenderMode()
+    .AddAdditionalAssemblies(typeof(ElnoLor.Components.Routes).Assembly);
+app.Run();
