@@ -1102,16 +1102,14 @@ namespace ElnoLor.Components.Pages
 
             staffList.Add(newStaff);
             await SaveStaffListAsync();
-            // The status message below still reads newWorkingDays and newHourlyWage after this
-            // reset, so they are already cleared by then. The working-days count is therefore
-            // always 0 at that point, and the zero-wage branch always sees 0.
+            // The form is reset here, so the message below reads the saved record.
             ResetNewStaffForm();
             showInput = false;
 
             var staffName = newStaff.NewStaffName;
-            if (newWorkingDays.Count == 0)
+            if (newStaff.WorkingDays.Length == 0)
                 SetStatus(Localizer.T("StaffNoWorkingDays", staffName), "alert-warning", true);
-            else if (NormalizeHourlyWage(newHourlyWage) == 0)
+            else if (newStaff.HourlyWage == 0)
                 SetStatus(
                     string.Format(Localizer.T("StaffAddedWithID"), staffName, newStaff.EmployeeID)
                     + " — " + Localizer.T("StaffZeroWage", staffName),

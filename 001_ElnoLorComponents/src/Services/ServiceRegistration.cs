@@ -12,6 +12,7 @@ public static class ServiceRegistration
     public static IServiceCollection AddElnoLor(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddBlazoredLocalStorage();
+        services.AddScoped<ILocalizationService, LocalizationService>();
         services.AddHttpClient("ElnoLorApi", client =>
             client.BaseAddress = new Uri(configuration["ElnoLorApi:BaseUrl"] ?? "http://127.0.0.1:5080/"));
         return services;
