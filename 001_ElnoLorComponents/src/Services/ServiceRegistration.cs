@@ -13,6 +13,7 @@ public static class ServiceRegistration
     {
         services.AddBlazoredLocalStorage();
         services.AddScoped<ILocalizationService, LocalizationService>();
+        services.AddScoped<IAuthService, AuthService>();
         services.AddHttpClient("ElnoLorApi", client =>
             client.BaseAddress = new Uri(configuration["ElnoLorApi:BaseUrl"] ?? "http://127.0.0.1:5080/"));
         return services;
