@@ -14,6 +14,9 @@ public static class ServiceRegistration
         services.AddBlazoredLocalStorage();
         services.AddScoped<ILocalizationService, LocalizationService>();
         services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<IEntitlementService, EntitlementService>();
+        services.AddScoped<IOnboardingService, OnboardingService>();
+        services.AddScoped<AppLifecycleService>();
         services.AddHttpClient("ElnoLorApi", client =>
             client.BaseAddress = new Uri(configuration["ElnoLorApi:BaseUrl"] ?? "http://127.0.0.1:5080/"));
         return services;

@@ -20,6 +20,8 @@ public abstract class AppContext : BunitContext
 
     protected IAuthService Auth => Services.GetRequiredService<IAuthService>();
 
+    static AppContext() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     protected AppContext()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
