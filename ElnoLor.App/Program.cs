@@ -9,6 +9,9 @@ builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddElnoLor(builder.Configuration);
 
+// A device always has a Documents folder; the exports fall back to it when no picker is shown.
+Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
+
 var app = builder.Build();
 app.UseAntiforgery();
 app.MapStaticAssets();

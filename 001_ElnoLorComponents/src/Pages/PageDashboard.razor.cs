@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using ElnoLor.Scheduling.Models;
 using ElnoLor.Services;
 using StaffInput.Models;
 using StaffCost.Models;
-using StaffHolidays.Models;
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
@@ -1567,12 +1565,12 @@ public class Dashboard : LocalizedComponentBase
         sb.AppendLine("Section,Metric,Value");
         sb.AppendLine($"Summary,Export Date,{EscapeCsv(rotaDate.ToString("yyyy-MM-dd"))}");
         sb.AppendLine($"Summary,Exported At,{EscapeCsv(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))}");
-        // The rate is written as raw text with '%' and no escaping. Currency values go through
-        // FormatCurrency, which depends on culture, and are quoted in the table rows.
-        sb.AppendLine($"Summary,Employer Tax Percent,{employerTaxRatePercent:0.##}%");
-        sb.AppendLine($"Summary,Weekly Gross Cost,{FormatCurrency(weeklyStaffCost.TotalCost)}");
-        sb.AppendLine($"Summary,Weekly After Tax Cost,{FormatCurrency(GetAfterTaxAmount(weeklyStaffCost.TotalCost))}");
-        sb.AppendLine($"Summary,Tax Add-On,{FormatCurrency(GetAfterTaxAmount(weeklyStaffCost.TotalCost) - weeklyStaffCost.TotalCost)}");
+        // The rate and the currency values depend on culture (a decimal comma, a thousands
+        // separator), so they are escaped like the table rows.
+        sb.AppendLine($"Summary,Employer Tax Percent,{EscapeCsv($"{employerTaxRatePercent:0.##}%")}");
+        sb.AppendLine($"Summary,Weekly Gross Cost,{EscapeCsv(FormatCurrency(weeklyStaffCost.TotalCost))}");
+        sb.AppendLine($"Summary,Weekly After Tax Cost,{EscapeCsv(FormatCurrency(GetAfterTaxAmount(weeklyStaffCost.TotalCost)))}");
+        sb.AppendLine($"Summary,Tax Add-On,{EscapeCsv(FormatCurrency(GetAfterTaxAmount(weeklyStaffCost.TotalCost) - weeklyStaffCost.TotalCost))}");
         sb.AppendLine($"Summary,Saved Rota Rows,{savedRotaRowCount}");
         sb.AppendLine($"Summary,Counted Assignments,{countedAssignmentRows}");
         sb.AppendLine();

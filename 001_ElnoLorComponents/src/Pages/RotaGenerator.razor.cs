@@ -3,7 +3,6 @@ using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using ElnoLor.Scheduling;
-using ElnoLor.Shared.Models;
 
 namespace ElnoLor.Components.Pages;
 

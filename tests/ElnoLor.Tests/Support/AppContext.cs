@@ -1,6 +1,7 @@
 using Blazored.LocalStorage;
 using Bunit;
 using ElnoLor.Services;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -38,6 +39,30 @@ public abstract class AppContext : BunitContext
     {
         Assert.True((await Auth.RegisterBusinessAsync("Corner Café", email, "password1")).Success);
         return (await Auth.GetBusinessIdAsync())!;
+    }
+
+    /// <summary>
+    /// Runs an interaction again after the next render when a background load re-rendered the
+    /// page between finding an element and using it.
+    /// </summary>
+    protected static void Act(IRenderedComponent<IComponent> page, Action interaction) => page.WaitForAssertion(interaction);
+
+    /// <summary>An owner, and employees with the given local ids (password "password1"); the owner stays signed in.</summary>
+    protected async Task<string> SignUpTeamAsync(params string[] employeeIds)
+    {
+        var businessId = await SignUpOwnerAsync();
+        foreach (var id in employeeIds)
+            await Auth.RegisterEmployeeAsync(businessId, id, "Staff " + id, $"staff{id}@example.com", "password1");
+        await Auth.LoginAsync("owner@example.com", "password1");
+        return businessId;
+    }
+
+    /// <summary>A client of the server stand-in with the signed-in user's token.</summary>
+    protected async Task<HttpClient> ApiClientAsync()
+    {
+        var client = Api.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", await Auth.GetAccessTokenAsync());
+        return client;
     }
 
     protected override void Dispose(bool disposing)
