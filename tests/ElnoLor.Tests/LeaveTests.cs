@@ -137,3 +137,38 @@ public class LeaveTests : Support.AppContext
 
     private sealed record Pto(Guid Id, string Status);
 }
+
+public class MyShiftsTests : Support.AppContext
+{
+    [Fact]
+    public async Task An_employee_sees_their_shifts_of_the_last_four_published_weeks_and_the_full_rota()
+    {
+        await SignUpTeamAsync("1024");
+        var owner = await ApiClientAsync();
+        foreach (var week in new[] { "2026-11-30", "2026-12-07", "2026-12-14", "2026-12-21", "2026-12-28" })
+            await owner.PostAsJsonAsync("rotas/publish", new
+            {
+                weekStart = week,
+                rows = new[]
+                {
+                    new { day = "Tuesday", employeeID = "1024", staffName = "Alex", role = "Barista", startTime = "09:00", endTime = "17:00" },
+                    new { day = "Monday", employeeID = "7", staffName = "Bea", role = "General", startTime = "10:00", endTime = "14:00" }
+                }
+            });
+        await Auth.LoginAsync("staff1024@example.com", "password1");
+
+        var page = Render<MyShifts>();
+
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll(".card").Count));
+        Assert.Equal("Week of 28 Dec 2026", page.Find(".card h6, .card .h6").TextContent.Trim());
+        Assert.DoesNotContain("30 Nov 2026", page.Markup);
+        Assert.DoesNotContain("Bea", page.Markup);
+        Assert.Contains("Barista", page.Find(".card tbody").TextContent);
+
+        Act(page, () => page.FindAll("button").First(b => b.TextContent == "Full rota").Click());
+        page.WaitForAssertion(() => Assert.Contains("Bea", page.Markup));
+        var mine = page.Find(".employee-my-row");
+        Assert.Contains("Alex", mine.TextContent);
+        Assert.Contains("You", mine.TextContent);
+    }
+}
