@@ -65,7 +65,7 @@ public class AuthTests : Support.AppContext
         Auth.AuthStateChanged += () => raised++;
         var oldToken = await Auth.GetAccessTokenAsync();
 
-        Api.Clock.Now += TimeSpan.FromMinutes(16);
+        Api.Clock.Offset += TimeSpan.FromMinutes(16);
         var session = JsonNode.Parse(Storage.Items["authSession"])!;
         session["ExpiresAt"] = DateTimeOffset.UtcNow.AddMinutes(-1);
         Storage.Items["authSession"] = session.ToJsonString();
@@ -98,7 +98,7 @@ public class AuthTests : Support.AppContext
         Assert.Equal(HttpStatusCode.Unauthorized, await Get("pto/pending", null));
         Assert.Equal(HttpStatusCode.Forbidden, await Get("pto/pending", employeeToken));
         Assert.Equal(HttpStatusCode.OK, await Get("pto/pending", ownerToken));
-        Api.Clock.Now += TimeSpan.FromMinutes(16);
+        Api.Clock.Offset += TimeSpan.FromMinutes(16);
         Assert.Equal(HttpStatusCode.Unauthorized, await Get("pto/pending", ownerToken));
     }
 

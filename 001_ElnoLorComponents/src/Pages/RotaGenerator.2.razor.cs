@@ -117,7 +117,7 @@ namespace ElnoLor.Components.Pages
             builder.AddAttribute(58, Scope);
             builder.OpenElement(59, "button");
             builder.AddAttribute(60, "class", "btn btn-primary btn-lg rota-toolbar-primary");
-            builder.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, GenerateRota));
+            builder.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AutoGenerateRota));
             // Disabled while loading, so a second generate can't start while one is still running.
             builder.AddAttribute(62, "disabled", isLoading);
             builder.AddAttribute(63, Scope);
@@ -1234,20 +1234,6 @@ namespace ElnoLor.Components.Pages
             public List<string>? MatchedRules { get; set; }
 
             public List<string>? ConsideredRules { get; set; }
-        }
-
-        /// <summary>
-        /// One heatmap row: a time label plus how many staff cover that time on each day.
-        /// </summary>
-        public class CoverageSlot
-        {
-            public string TimeLabel { get; set; } = null!;
-
-            /// <summary>
-            /// Each new slot starts with a zero for every WeekDays entry, so every day reports a
-            /// count instead of being missing.
-            /// </summary>
-            public Dictionary<string, int> StaffCountByDay { get; set; } = WeekDays.ToDictionary(day => day, _ => 0);
         }
     }
 }

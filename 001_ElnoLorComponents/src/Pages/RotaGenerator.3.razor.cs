@@ -15,21 +15,6 @@ namespace ElnoLor.Components.Pages
 {
     public partial class RotaGenerator : LocalizedComponentBase
     {
-        private const string WeeklyRotaStorageKey = "generatedRotasByWeek";
-        private const string LegacyRotaStorageKey = "generatedRotaRows";
-
-        private bool showUnassignedStaffModal;
-        private bool showUnsavedNavigationModal;
-        private bool hasUnsavedRotaChanges;
-        private bool allowNextInternalNavigation;
-        private string? pendingNavigationTarget;
-
-        // Themed confirmation modal state
-        private bool showConfirmModal;
-        private string confirmModalConfirmText = string.Empty;
-        private bool confirmModalDangerous;
-        private Func<Task>? confirmModalAction;
-
         private void RequestConfirmation(
             string title,
             string message,
@@ -149,7 +134,7 @@ namespace ElnoLor.Components.Pages
 
                 EnsureStaffAvailabilityKeys();
                 await TryMigrateLegacyRotaRowsAsync();
-                await LoadSavedRotaForSelectedWeekAsync(false);
+                await LoadRotaForSelectedWeek(false);
                 NormalizeGeneratedRows();
                 await RefreshHistoryAsync();
                 UpdateCoverageGrid();
@@ -260,7 +245,7 @@ namespace ElnoLor.Components.Pages
                 .Where(s => !assignedIds.Contains(s.EmployeeID))
                 .OrderBy(s => PreservedRoles.GetPriorityTier(GetAssignedRoleForStaffAndDay(s, day)))
                 .ThenBy(s => assignmentCounts.GetValueOrDefault(s.EmployeeID) >= GetPreferredDaysTarget(s) ? 1 : 0)
-                .ThenBy(s => s.ShiftCostPerHour)
+                .ThenBy(s => s.HourlyWage)
                 .ThenByDescending(s => GetPreferredDaysTarget(s))
                 .ThenBy(s => assignmentCounts.GetValueOrDefault(s.EmployeeID))
                 .ThenBy(s => GetAssignedStartTime(s, day, requiredByTime))
@@ -459,6 +444,12 @@ namespace ElnoLor.Components.Pages
                 && string.Equals(Path.GetDirectoryName(result), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.OrdinalIgnoreCase);
             return (result, fellBackToDocumentsDirectory);
         }
+
+        /// <summary>
+        /// The cached PDF handed to the file saver: a read-only stream that leaves the file free to
+        /// be read again, as the Documents fallback copies it.
+        /// </summary>
+        private sealed class PdfSaveFileResult(string path) : FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
         private byte[] GenerateRotaPdf()
         {

@@ -12,15 +12,6 @@ namespace ElnoLor.Components.Pages
 {
     public partial class RotaGenerator : LocalizedComponentBase
     {
-        // ── State ────────────────────────────────────────────────────────────
-        private bool isEditMode;
-        private bool showUnassignedStaffModal;
-        /// <summary>
-        /// Every row edit sets this flag, and it decides whether a week switch asks for
-        /// confirmation first.
-        /// </summary>
-        private bool hasUnsavedRotaChanges;
-
         // ── Actions ──────────────────────────────────────────────────────────
         private static List<string> WrapPdfCellText(string text, double cellWidth, double padding, double approxCharacterWidth)
         {
@@ -273,8 +264,8 @@ namespace ElnoLor.Components.Pages
                     Localizer.T("RotaUnsavedChangesTitle"),
                     Localizer.T("RotaSwitchWeekConfirm"),
                     () => ApplyWeekDateChangeAsync(pickedDate),
-                    isDestructive: true,
-                    confirmButtonText: Localizer.T("RotaSwitchWeekConfirmButton"));
+                    dangerous: true,
+                    confirmText: Localizer.T("RotaSwitchWeekConfirmButton"));
 
                 StateHasChanged();
                 return Task.CompletedTask;
@@ -287,7 +278,7 @@ namespace ElnoLor.Components.Pages
         {
             // The week is set before loading, so anything read during the load sees the new week.
             rotaWeekStartDate = pickedDate;
-            await LoadSavedRotaForSelectedWeekAsync(showStatus: true);
+            await LoadRotaForSelectedWeek(showStatus: true);
 
             // The new week starts clean: not dirty, not in edit mode, and with no leftover
             // warnings.
@@ -444,6 +435,15 @@ namespace ElnoLor.Components.Pages
         private void OnRowDayChanged(ChangeEventArgs e, GeneratedRotaRow row)
         {
             row.Day = e?.Value?.ToString() ?? row.Day;
+            hasUnsavedRotaChanges = true;
+        }
+
+        private void UpdateAssignedStaff(ChangeEventArgs e, GeneratedRotaRow row)
+        {
+            // The empty choice is the "Unfilled" option.
+            var employeeId = e.Value?.ToString() ?? string.Empty;
+            row.EmployeeID = employeeId;
+            row.StaffName = staffList.FirstOrDefault(s => s.EmployeeID == employeeId)?.NewStaffName ?? "Unfilled";
             hasUnsavedRotaChanges = true;
         }
 
@@ -638,6 +638,11 @@ namespace ElnoLor.Components.Pages
                 : new TimeOnly(9, 0);
         }
 
+        private bool StaffMatchesAnyRequirement(StaffInput.Models.StaffInput staff, IEnumerable<string> roles)
+        {
+            return roles.Any(role => CountStaffCoveringRole(role, [staff]) > 0);
+        }
+
         private bool StaffHasRole(StaffInput.Models.StaffInput staff, string role)
         {
             var normalizedRole = NormalizeRoleName(role);
@@ -655,9 +660,5 @@ namespace ElnoLor.Components.Pages
                 (s.IsManager && string.Equals(role, "Manager", StringComparison.OrdinalIgnoreCase))
                 || StaffHasRole(s, role));
         }
-
-        // ── Storage key ───────────────────────────────────────────────────────
-        private const string WeeklyRotaStorageKey = "generatedRotasByWeek";
-        private const string LegacyRotaStorageKey = "generatedRotaRows";
     }
 }

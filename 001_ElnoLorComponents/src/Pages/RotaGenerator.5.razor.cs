@@ -17,12 +17,8 @@ namespace ElnoLor.Components.Pages
         [Inject] private IAuthService Auth { get; set; } = default!;
         [Inject] private IHttpClientFactory HttpFactory { get; set; } = default!;
         [Inject] private IJSRuntime JS { get; set; } = default!;
-        /// <summary>True while the publish API call is in flight; disables the Publish button.</summary>
-        private bool isPublishing;
         [Inject] private NavigationManager Navigation { get; set; } = default!;
         [Inject] private ILocalStorageService localStorage { get; set; } = default!;
-
-        private const string WeeklyRotaStorageKey = "generatedRotasByWeek";
 
         private readonly string[] WeekDays =
         [
@@ -52,14 +48,6 @@ namespace ElnoLor.Components.Pages
         private List<string> unassignedStaffNames = new();
 
         private bool isLoading = true;
-        /// <summary>True when the user has switched into in-place rota editing for the
-        /// currently-held rota. Enables drag/drop and the Save button.</summary>
-        private bool isEditMode;
-        private bool showUnassignedStaffModal;
-        /// <summary>True when in-place edits to the currently-loaded rota have NOT yet been
-        /// persisted. Drives the "switching weeks will lose your changes" warning. Always
-        /// false when a freshly-generated rota is displayed (no edits yet).</summary>
-        private bool hasUnsavedRotaChanges;
         private string statusMessage = string.Empty;
         private System.DateOnly rotaWeekStartDate = GetDefaultWeekStart();
         private string confirmModalTitle = string.Empty;
@@ -111,6 +99,11 @@ namespace ElnoLor.Components.Pages
         private static string NormalizeRoleName(string role)
         {
             return role?.Trim() ?? string.Empty;
+        }
+
+        private string GetAssignedRoleForStaffAndDay(StaffInput.Models.StaffInput staff, string day)
+        {
+            return ChooseDisplayRole(staff, dailyJobRoles.JobRolesByDay.GetValueOrDefault(day) ?? new List<string>());
         }
 
         private string ChooseDisplayRole(StaffInput.Models.StaffInput staff, IEnumerable<string> dayRoles)
@@ -376,8 +369,8 @@ namespace ElnoLor.Components.Pages
                 Localizer.T("RotaDeleteSavedTitle"),
                 Localizer.T("RotaDeleteSavedConfirm", GetWeekLabel(weekKey)),
                 () => ApplyDeleteSavedRotaAsync(weekKey),
-                isDangerAction: true,
-                confirmButtonText: Localizer.T("Delete"));
+                dangerous: true,
+                confirmText: Localizer.T("Delete"));
             return Task.CompletedTask;
         }
 
@@ -414,8 +407,8 @@ namespace ElnoLor.Components.Pages
                     Localizer.T("RotaUnsavedChangesTitle"),
                     Localizer.T("RotaLoadWeekConfirm"),
                     () => ApplyLoadHistoryRotaAsync(weekStartIso),
-                    isDangerAction: true,
-                    confirmButtonText: Localizer.T("RotaLoadWeekConfirmButton"));
+                    dangerous: true,
+                    confirmText: Localizer.T("RotaLoadWeekConfirmButton"));
                 return Task.CompletedTask;
             }
 
@@ -434,7 +427,7 @@ namespace ElnoLor.Components.Pages
 
             // Reuse the standard loader so future changes to saved-rota derivation only need to live in one
             // code path. The loader recomputes generatedRows + coverageGrid from the storage record.
-            await LoadSavedRotaForSelectedWeekAsync(showStatus: true);
+            await LoadRotaForSelectedWeek(showStatus: true);
             // Flags are reset after the load awaits, so the loaded rota starts as clean,
             // non-editing state.
             hasUnsavedRotaChanges = false;
@@ -507,23 +500,6 @@ namespace ElnoLor.Components.Pages
         {
             public List<List<string>> Cells { get; init; } = new();
             public bool IsUnfilled { get; init; }
-        }
-
-        public class GeneratedRotaRow
-        {
-            public string Day { get; set; } = string.Empty;
-            public string EmployeeID { get; set; } = string.Empty;
-            public string StaffName { get; set; } = string.Empty;
-            public string Role { get; set; } = string.Empty;
-            public string StartTime { get; set; } = string.Empty;
-            public string EndTime { get; set; } = string.Empty;
-        }
-
-        private sealed class StoredWeeklyRota
-        {
-            public string WeekStartIso { get; set; } = string.Empty;
-            public DateTimeOffset UpdatedUtc { get; set; }
-            public List<GeneratedRotaRow> Rows { get; set; } = new();
         }
 
         private sealed class CoverageSlot

@@ -30,6 +30,7 @@ namespace ElnoLor.Components.Pages
             // PickBestCandidate. Keys are plain EmployeeIDs, so incrementing assumes every picked
             // person is in availableStaff.
             var staffAssignments = availableStaff.ToDictionary(s => s.EmployeeID, _ => 0);
+            var staffLookup = availableStaff.ToDictionary(s => s.EmployeeID);
             var totalStartTimeOverrideCount = 0;
 
             foreach (var day in WeekDays)
@@ -368,7 +369,7 @@ namespace ElnoLor.Components.Pages
             var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd");
             var rotas = await localStorage.GetItemAsync<List<StoredWeeklyRota>>(WeeklyRotaStorageKey) ?? new List<StoredWeeklyRota>();
             // Saved rotas are matched by their week start date in yyyy-MM-dd text.
-            var storedRota = rotas.FirstOrDefault(r => r.WeekStartDate == weekKey);
+            var storedRota = rotas.FirstOrDefault(r => r.WeekStartIso == weekKey);
 
             // Saved rows are cloned, so edits to the grid do not change the list read from
             // storage. A missing rota or missing rows gives an empty grid.

@@ -6,7 +6,6 @@ using ElnoLor.Scheduling;
 
 namespace ElnoLor.Components.Pages;
 
-[Route("/rotaGenerator")]
 public partial class RotaGenerator : LocalizedComponentBase
 {
     /// <summary>

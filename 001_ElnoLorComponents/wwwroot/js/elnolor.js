@@ -16,3 +16,7 @@ window.elnolorHookAppResumed = function (lifecycle) {
         }
     });
 };
+
+window.scrollElementIntoView = function (selector) {
+    document.querySelector(selector)?.scrollIntoView({ behavior: 'smooth', block: 'nearest' });
+};
