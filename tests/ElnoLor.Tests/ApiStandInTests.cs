@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -8,20 +7,13 @@ namespace ElnoLor.Tests;
 /// <summary>The server stand-in's rules that the leave and rota pages rest on.</summary>
 public class ApiStandInTests : Support.AppContext
 {
-    private async Task<HttpClient> ClientAsync()
-    {
-        var client = Api.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Auth.GetAccessTokenAsync());
-        return client;
-    }
-
     [Fact]
     public async Task Leave_moves_from_pending_to_reviewed_and_only_approved_leave_can_be_revoked()
     {
         var businessId = await SignUpOwnerAsync();
-        var owner = await ClientAsync();
+        var owner = await ApiClientAsync();
         await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
-        var employee = await ClientAsync();
+        var employee = await ApiClientAsync();
 
         Assert.Equal(HttpStatusCode.BadRequest, (await employee.PostAsJsonAsync("pto", new { startDate = "2027-01-05", endDate = "2027-01-04" })).StatusCode);
         await employee.PostAsJsonAsync("pto", new { startDate = "2027-01-04", endDate = "2027-01-05", reason = "Trip" });
@@ -40,9 +32,9 @@ public class ApiStandInTests : Support.AppContext
     public async Task A_republished_week_replaces_the_last_and_an_employee_sees_only_their_rows_unless_viewing_all()
     {
         var businessId = await SignUpOwnerAsync();
-        var owner = await ClientAsync();
+        var owner = await ApiClientAsync();
         await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
-        var employee = await ClientAsync();
+        var employee = await ApiClientAsync();
         object Row(string id) => new { day = "Monday", employeeID = id, staffName = id, role = "General", startTime = "09:00", endTime = "17:00" };
 
         await owner.PostAsJsonAsync("rotas/publish", new { weekStart = "2027-01-04", rows = new[] { Row("1") } });
@@ -59,7 +51,7 @@ public class ApiStandInTests : Support.AppContext
     public async Task Billing_answers_unpaid_until_a_test_marks_the_business_subscribed()
     {
         var businessId = await SignUpOwnerAsync();
-        var owner = await ClientAsync();
+        var owner = await ApiClientAsync();
 
         Assert.False((await owner.GetFromJsonAsync<JsonElement>("stripe/subscription")).GetProperty("active").GetBoolean());
         Assert.Equal(HttpStatusCode.PaymentRequired, (await owner.PostAsJsonAsync("stripe/checkout", new { tier = "Monthly" })).StatusCode);

@@ -136,9 +136,7 @@ public class ShellTests : Support.AppContext
     {
         var businessId = await SignUpOwnerAsync();
         await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
-        var employee = Api.CreateClient();
-        employee.DefaultRequestHeaders.Authorization = new("Bearer", await Auth.GetAccessTokenAsync());
-        await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(employee, "pto", new { startDate = "2027-01-04", endDate = "2027-01-05" });
+        await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(await ApiClientAsync(), "pto", new { startDate = "2027-01-04", endDate = "2027-01-05" });
         await Auth.LoginAsync("owner@example.com", "password1");
         var shell = RenderIn<MainLayout, Home>();
         shell.WaitForElement(".trial-pill");
