@@ -7,13 +7,19 @@ namespace ElnoLor.Tests;
 /// <summary>The server stand-in's rules that the leave and rota pages rest on.</summary>
 public class ApiStandInTests : Support.AppContext
 {
-    [Fact]
-    public async Task Leave_moves_from_pending_to_reviewed_and_only_approved_leave_can_be_revoked()
+    /// <summary>Clients of an owner and of their employee "1024".</summary>
+    private async Task<(HttpClient Owner, HttpClient Employee)> OwnerAndEmployeeAsync()
     {
         var businessId = await SignUpOwnerAsync();
         var owner = await ApiClientAsync();
         await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
-        var employee = await ApiClientAsync();
+        return (owner, await ApiClientAsync());
+    }
+
+    [Fact]
+    public async Task Leave_moves_from_pending_to_reviewed_and_only_approved_leave_can_be_revoked()
+    {
+        var (owner, employee) = await OwnerAndEmployeeAsync();
 
         Assert.Equal(HttpStatusCode.BadRequest, (await employee.PostAsJsonAsync("pto", new { startDate = "2027-01-05", endDate = "2027-01-04" })).StatusCode);
         await employee.PostAsJsonAsync("pto", new { startDate = "2027-01-04", endDate = "2027-01-05", reason = "Trip" });
@@ -31,10 +37,7 @@ public class ApiStandInTests : Support.AppContext
     [Fact]
     public async Task A_republished_week_replaces_the_last_and_an_employee_sees_only_their_rows_unless_viewing_all()
     {
-        var businessId = await SignUpOwnerAsync();
-        var owner = await ApiClientAsync();
-        await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
-        var employee = await ApiClientAsync();
+        var (owner, employee) = await OwnerAndEmployeeAsync();
         object Row(string id) => new { day = "Monday", employeeID = id, staffName = id, role = "General", startTime = "09:00", endTime = "17:00" };
 
         await owner.PostAsJsonAsync("rotas/publish", new { weekStart = "2027-01-04", rows = new[] { Row("1") } });

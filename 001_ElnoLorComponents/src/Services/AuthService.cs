@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Blazored.LocalStorage;
 
@@ -143,16 +142,8 @@ public class AuthService(IHttpClientFactory httpFactory, ILocalStorageService lo
         return result;
     }
 
-    /// <summary>Sends an authorised request; null when signed out.</summary>
-    private async Task<HttpResponseMessage?> SendAsync(HttpMethod method, string path)
-    {
-        var token = await GetAccessTokenAsync();
-        if (token is null)
-            return null;
-        var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await httpFactory.CreateClient("ElnoLorApi").SendAsync(request);
-    }
+    private Task<HttpResponseMessage?> SendAsync(HttpMethod method, string path) =>
+        httpFactory.SendAuthorizedAsync(this, method, path);
 
     private static async Task<AuthResult> ResultOfAsync(HttpResponseMessage? response)
     {
@@ -160,9 +151,7 @@ public class AuthService(IHttpClientFactory httpFactory, ILocalStorageService lo
             return new AuthResult(false, "You are not signed in.");
         if (response.IsSuccessStatusCode)
             return new AuthResult(true, null);
-        var error = response.Content.Headers.ContentType?.MediaType == "application/json"
-            ? await response.Content.ReadFromJsonAsync<ServerMessage>()
-            : null;
+        var error = await response.ReadJsonOrDefaultAsync<ServerMessage>();
         return new AuthResult(false, error?.Message ?? $"The server answered {(int)response.StatusCode} {response.ReasonPhrase}.");
     }
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.Maui.ApplicationModel;
 
@@ -64,8 +63,8 @@ public class EntitlementService(IAuthService auth, IHttpClientFactory httpFactor
 
     public async Task<EntitlementResult> PurchaseSubscriptionAsync(SubscriptionTier tier)
     {
-        var response = await SendAsync(HttpMethod.Post, "stripe/checkout", JsonContent.Create(new { tier = tier.ToString() }));
-        var body = response is null ? null : await ReadAsync(response);
+        var response = await httpFactory.SendAuthorizedAsync(auth, HttpMethod.Post, "stripe/checkout", JsonContent.Create(new { tier = tier.ToString() }));
+        var body = response is null ? null : await response.ReadJsonOrDefaultAsync<BillingAnswer>();
         if (response is { IsSuccessStatusCode: true } && body?.Url is { } url)
         {
             await Launcher.OpenAsync(url);
@@ -97,24 +96,9 @@ public class EntitlementService(IAuthService auth, IHttpClientFactory httpFactor
 
     private async Task<bool> IsSubscriptionActiveAsync()
     {
-        var response = await SendAsync(HttpMethod.Get, "stripe/subscription");
-        return response is { IsSuccessStatusCode: true } && (await ReadAsync(response))?.Active == true;
+        var response = await httpFactory.SendAuthorizedAsync(auth, HttpMethod.Get, "stripe/subscription");
+        return response is { IsSuccessStatusCode: true } && (await response.ReadJsonOrDefaultAsync<BillingAnswer>())?.Active == true;
     }
-
-    private async Task<HttpResponseMessage?> SendAsync(HttpMethod method, string path, HttpContent? content = null)
-    {
-        var token = await auth.GetAccessTokenAsync();
-        if (token is null)
-            return null;
-        var request = new HttpRequestMessage(method, path) { Content = content };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await httpFactory.CreateClient("ElnoLorApi").SendAsync(request);
-    }
-
-    private static async Task<BillingAnswer?> ReadAsync(HttpResponseMessage response) =>
-        response.Content.Headers.ContentType?.MediaType == "application/json"
-            ? await response.Content.ReadFromJsonAsync<BillingAnswer>()
-            : null;
 
     private sealed record BillingAnswer(bool? Active, string? Url, string? Message);
 }
