@@ -90,6 +90,44 @@ public class RotaGeneratorTests : Support.AppContext
     }
 
     [Fact]
+    public void Generation_schedules_only_staff_available_that_day_and_that_week()
+    {
+        var staff = Storage.Get<List<StaffInput.Models.StaffInput>>("stafflist")!;
+        staff[3].IsAvailableThisWeek = false;
+        Storage.Set("stafflist", staff);
+        Storage.Set("weeklyDayRequirements", new DayRequirements.Models.DayRequirements { Monday = 2, Tuesday = 2, Wednesday = 1 });
+
+        var page = Generate();
+        Click(page, "Save rota");
+
+        var rows = StoredWeeks().Single().Rows;
+        // Nobody works Wednesdays, and Eve is switched off for the week.
+        Assert.Equal("Unfilled", rows.Single(r => r.Day == "Wednesday").StaffName);
+        Assert.DoesNotContain(rows, r => r.StaffName == "Eve");
+        Assert.Contains("Wednesday: 0 of 1 staff scheduled.", page.Markup);
+    }
+
+    [Fact]
+    public void Picking_a_week_loads_its_saved_rota_and_asks_first_over_unsaved_changes()
+    {
+        var page = Generate();
+        Click(page, "Close", ".rota-modal-dialog button");
+        Click(page, "Save rota");
+
+        Act(page, () => page.Find("input[type=date]").Change("2027-01-11"));
+        page.WaitForAssertion(() => Assert.Contains("No saved rota exists for 11 Jan 2027 to 17 Jan 2027 yet.", page.Markup));
+        Act(page, () => page.Find("input[type=date]").Change(Week));
+        page.WaitForAssertion(() => Assert.Contains("Loaded 10 saved rota rows for 04 Jan 2027 to 10 Jan 2027.", page.Markup));
+
+        Click(page, "Edit rota");
+        Act(page, () => page.FindAll("tbody input[type=time]")[0].Change("07:30"));
+        Act(page, () => page.Find("input[type=date]").Change("2027-01-11"));
+        Assert.Contains("Switching week will discard your unsaved changes.", page.Markup);
+        Click(page, "Switch week", ".modal-custom button");
+        page.WaitForAssertion(() => Assert.Contains("No saved rota exists for 11 Jan 2027 to 17 Jan 2027 yet.", page.Markup));
+    }
+
+    [Fact]
     public void With_no_active_staff_generation_says_so()
     {
         Storage.Set("stafflist", new List<StaffInput.Models.StaffInput>());

@@ -99,8 +99,8 @@ namespace ElnoLor.Components.Pages
             builder.AddAttribute(45, "type", "date");
             builder.AddAttribute(46, "class", "form-control rota-week-input");
             // A date input only takes yyyy-MM-dd values; any other format leaves the picker empty.
-            builder.AddAttribute(47, "value", rotaWeekStartDate.ToString("yyyy-MM-dd"));
-            builder.AddAttribute(48, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnWeekStartDateChanged));
+            builder.AddAttribute(47, "value", WeekStartInputValue);
+            builder.AddAttribute(48, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnWeekDateChanged));
             builder.AddAttribute(49, Scope);
             builder.CloseElement();
             builder.AddMarkupContent(50, "\n                    ");

@@ -84,7 +84,7 @@ namespace ElnoLor.Components.Pages
                     var baseRemainingDayRoles = remainingDayRoles.ToList();
 
                     var availableForDayBands = availableStaff
-                        .Where(staff => !staffOnHolidayIds.Contains(staff.EmployeeID))
+                        .Where(staff => !staffOnHolidayIds.Contains(staff.EmployeeID) && IsStaffAvailableForDay(staff, day))
                         .ToList();
 
                     // ---- band-based algorithm ----
@@ -181,7 +181,7 @@ namespace ElnoLor.Components.Pages
                 var assignedIds = new HashSet<string>();
                 var dayRotaRows = new List<GeneratedRotaRow>();
                 var availableForDay = availableStaff
-                    .Where(staff => !staffOnHolidayIds.Contains(staff.EmployeeID))
+                    .Where(staff => !staffOnHolidayIds.Contains(staff.EmployeeID) && IsStaffAvailableForDay(staff, day))
                     .ToList();
 
                 if (rotaGenerationOptions.AlwaysScheduleManagerFirst)
