@@ -58,7 +58,7 @@ public class AuthTests : Support.AppContext
     }
 
     [Fact]
-    public async Task An_expired_token_is_renewed_without_an_auth_change_and_none_is_given_after_sign_out()
+    public async Task An_expired_token_is_renewed_once_for_concurrent_callers_without_an_auth_change_and_none_is_given_after_sign_out()
     {
         await SignUpOwnerAsync();
         var raised = 0;
@@ -69,8 +69,10 @@ public class AuthTests : Support.AppContext
         var session = JsonNode.Parse(Storage.Items["authSession"])!;
         session["ExpiresAt"] = DateTimeOffset.UtcNow.AddMinutes(-1);
         Storage.Items["authSession"] = session.ToJsonString();
-        var renewed = await Auth.GetAccessTokenAsync();
+        // The layout, the bell and the page each ask at once; the refresh token is spent only once.
+        var renewed = Assert.Single((await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => Auth.GetAccessTokenAsync()))).Distinct());
 
+        Assert.NotNull(renewed);
         Assert.NotEqual(oldToken, renewed);
         Assert.Equal("owner@example.com", (await Auth.GetProfileAsync()).Email);
         Assert.Equal(0, raised);

@@ -50,6 +50,8 @@ public class AuthService(IHttpClientFactory httpFactory, ILocalStorageService lo
 {
     private const string SessionStorageKey = "authSession";
 
+    private readonly SemaphoreSlim renewal = new(1, 1);
+
     private sealed record Session(string AccessToken, string RefreshToken, DateTimeOffset ExpiresAt, string Role, string BusinessId, string? EmployeeLocalId);
 
     public event Action? AuthStateChanged;
@@ -74,18 +76,31 @@ public class AuthService(IHttpClientFactory httpFactory, ILocalStorageService lo
 
     public async Task<bool> TryRefreshTokenAsync()
     {
-        var session = await LoadSessionAsync();
-        if (session is null)
-            return false;
-        var response = await httpFactory.CreateClient("ElnoLorApi").PostAsJsonAsync("auth/refresh", new { refreshToken = session.RefreshToken });
-        if (!response.IsSuccessStatusCode)
+        var refreshToken = (await LoadSessionAsync())?.RefreshToken;
+        // One renewal at a time: each refresh token can be spent only once.
+        await renewal.WaitAsync();
+        try
         {
-            // The refresh token is spent or revoked: the session is over.
-            await localStorage.RemoveItemAsync(SessionStorageKey);
-            return false;
+            var session = await LoadSessionAsync();
+            if (session is null)
+                return false;
+            // A renewal that ran while this call waited has stored a new session already.
+            if (session.RefreshToken != refreshToken)
+                return true;
+            var response = await httpFactory.CreateClient("ElnoLorApi").PostAsJsonAsync("auth/refresh", new { refreshToken = session.RefreshToken });
+            if (!response.IsSuccessStatusCode)
+            {
+                // The refresh token is spent or revoked: the session is over.
+                await localStorage.RemoveItemAsync(SessionStorageKey);
+                return false;
+            }
+            await localStorage.SetItemAsync(SessionStorageKey, await response.Content.ReadFromJsonAsync<Session>());
+            return true;
         }
-        await localStorage.SetItemAsync(SessionStorageKey, await response.Content.ReadFromJsonAsync<Session>());
-        return true;
+        finally
+        {
+            renewal.Release();
+        }
     }
 
     public async Task<UserProfile> GetProfileAsync()
