@@ -39,6 +39,21 @@ public class StaffManagerTests : Support.AppContext
         Assert.Equal("Alex Johnson added with ID 1024.", page.Find(".alert").TextContent);
     }
 
+    [Fact]
+    public async Task A_member_added_with_a_blank_id_can_register_as_an_employee_with_the_generated_id()
+    {
+        var businessId = await SignUpOwnerAsync();
+        OpenAddForm("Bea", "", "12", "Monday");
+        var id = Storage.Get<List<StaffInput.Models.StaffInput>>("stafflist")![0].EmployeeID;
+
+        var register = Render<RegisterEmployee>();
+        foreach (var (field, value) in new[] { ("businessId", businessId), ("employeeLocalId", id), ("displayName", "Bea"), ("email", "bea@example.com"), ("password", "password1") })
+            register.Find("#" + field).Change(value);
+        register.Find("form").Submit();
+
+        register.WaitForAssertion(() => Assert.Equal(id, Auth.GetEmployeeLocalIdAsync().Result));
+    }
+
     [Theory]
     [InlineData("0", true, "Bea added with ID 7. — Bea has no hourly wage set.")]
     [InlineData("12", false, "Bea was added with no working days.")]

@@ -1471,13 +1471,14 @@ namespace ElnoLor.Components.Pages
         }
 
         /// <summary>
-        /// Whitespace is trimmed, and an empty or whitespace-only input gets a fresh GUID, so the
+        /// Whitespace is trimmed, and an empty or whitespace-only input gets the first 20 hex digits
+        /// of a fresh GUID, the most the staff and employee registration ID fields take, so the
         /// result is never empty.
         /// </summary>
         private static string ResolveEmployeeId(string? inputEmployeeId)
         {
             var normalized = (inputEmployeeId ?? string.Empty).Trim();
-            return string.IsNullOrWhiteSpace(normalized) ? Guid.NewGuid().ToString() : normalized;
+            return string.IsNullOrWhiteSpace(normalized) ? Guid.NewGuid().ToString("N")[..20] : normalized;
         }
 
         /// <summary>
