@@ -42,11 +42,17 @@ public class ShellTests : Support.AppContext
         var desktop = Render<MainLayout>();
         desktop.WaitForAssertion(() => Assert.Contains("href=\"/rotaGenerator\"", desktop.Markup));
         Assert.EndsWith("/", Navigation.Uri);
+        // A desktop opens a phone manager's page only by its address, and is sent to "/".
+        Navigation.NavigateTo("/manager/pto");
+        Render<ManagerMobileLayout>();
+        Assert.EndsWith("/", Navigation.Uri);
 
         Environment.SetEnvironmentVariable("ELNOLOR_DEVICE_PLATFORM", "iOS");
         try
         {
             Render<MainLayout>();
+            Assert.EndsWith("/manager/rota", Navigation.Uri);
+            Render<ManagerMobileLayout>();
             Assert.EndsWith("/manager/rota", Navigation.Uri);
         }
         finally
@@ -132,7 +138,7 @@ public class ShellTests : Support.AppContext
     }
 
     [Fact]
-    public async Task The_bell_counts_pending_leave_links_to_its_review_and_closes_on_a_click_elsewhere()
+    public async Task The_bell_counts_pending_leave_links_to_its_review_closes_on_a_click_elsewhere_and_reloads_on_navigation()
     {
         var businessId = await SignUpOwnerAsync();
         await Auth.RegisterEmployeeAsync(businessId, "1024", "Alex", "alex@example.com", "password1");
@@ -147,6 +153,12 @@ public class ShellTests : Support.AppContext
         Assert.StartsWith("Alex: 2027-01-04", shell.Find(".notification-bell__item").TextContent);
         shell.Find("main").Click();
         shell.WaitForAssertion(() => Assert.Empty(shell.FindAll(".notification-bell__popout")));
+
+        var client = await ApiClientAsync();
+        var pending = await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<List<System.Text.Json.Nodes.JsonObject>>(client, "pto/pending");
+        await System.Net.Http.Json.HttpClientJsonExtensions.PutAsJsonAsync(client, $"pto/{pending![0]["id"]}/review", new { decision = "approved" });
+        Navigation.NavigateTo("/dashboard");
+        shell.WaitForAssertion(() => Assert.Empty(shell.FindAll(".notification-bell__count")));
     }
 
     [Fact]

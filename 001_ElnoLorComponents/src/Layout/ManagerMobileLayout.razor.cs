@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using ElnoLor.Components.Shared;
 using ElnoLor.Services;
+using Microsoft.Maui.Devices;
 
 namespace ElnoLor.Components.Layout;
 
@@ -66,6 +67,14 @@ public class ManagerMobileLayout : LayoutComponentBase, IDisposable
     protected override void OnInitialized()
     {
         Localizer.LanguageChanged += OnLanguageChanged;
+    }
+
+    protected override void OnAfterRender(bool firstRender)
+    {
+        // Phones reach these pages through MainLayout. Elsewhere only a typed address opens them,
+        // so "/" routes the user instead (and shows the paywall once the trial is over).
+        if (firstRender && DeviceInfo.Platform != DevicePlatform.iOS && DeviceInfo.Platform != DevicePlatform.Android)
+            Navigation.NavigateTo("/", forceLoad: false);
     }
 
     private void OnLanguageChanged()
