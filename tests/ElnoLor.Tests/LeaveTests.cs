@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using Bunit;
 using ElnoLor.Components.Pages;
@@ -34,7 +35,11 @@ public class LeaveTests : Support.AppContext
         page.WaitForAssertion(() => Assert.Contains("The end date cannot be before the start date.", page.Markup));
         page.FindAll("input[type=date]")[1].Change("2027-01-08");
         page.Find("input[type=text]").Change("Family trip");
-        page.Find("button.btn-primary").Click();
+        // The dates go to the server in the Gregorian calendar whatever the device's culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { page.Find("button.btn-primary").Click(); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         page.WaitForAssertion(() => Assert.Contains("Request submitted.", page.Markup));
         var row = page.WaitForElement("tbody tr").TextContent;

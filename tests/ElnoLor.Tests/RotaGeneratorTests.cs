@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text;
 using Bunit;
@@ -189,9 +190,15 @@ public class RotaGeneratorTests : Support.AppContext
         await SignUpTeamAsync("2");
         var page = Generate();
         Click(page, "Close", ".rota-modal-dialog button");
-        await ClickAndWaitAsync(page, "Save rota");
-
-        await ClickAndWaitAsync(page, "Publish to team");
+        // The week is kept and published in the Gregorian calendar whatever the device's culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            await ClickAndWaitAsync(page, "Save rota");
+            await ClickAndWaitAsync(page, "Publish to team");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Contains("Rota for 04 Jan – 10 Jan 2027 published to your team.", page.Markup);
         Assert.Contains("Published", page.Find(".rota-history-actions").TextContent);
 

@@ -1070,7 +1070,7 @@ namespace ElnoLor.Components.Pages
                         // Saved weeks are matched to the picker by their yyyy-MM-dd text.
                         // WeekStartIso must use exactly this format, or the current week's row is
                         // never recognised.
-                        var isCurrentWeek = weekKey == rotaWeekStartDate.ToString("yyyy-MM-dd");
+                        var isCurrentWeek = weekKey == rotaWeekStartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                         // publishedAt is only read when TryGetValue found the week, so its default
                         // value for unpublished weeks never matters.
                         var isPublished = publishedWeeks.TryGetValue(weekKey, out var publishedAt);

@@ -279,7 +279,7 @@ namespace ElnoLor.Components.Pages
             NormalizeGeneratedRows();
             // One stored entry per week, keyed by the ISO start date. Removing any existing entry
             // before adding keeps a single copy per week, and the latest save wins.
-            var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd");
+            var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             var storedWeeks = await localStorage.GetItemAsync<List<RotaGenerator.StoredWeeklyRota>>(WeeklyRotaStorageKey)
                 ?? new List<RotaGenerator.StoredWeeklyRota>();
 

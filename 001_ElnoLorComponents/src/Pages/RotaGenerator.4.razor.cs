@@ -304,7 +304,7 @@ namespace ElnoLor.Components.Pages
 
             weeklyRotas.Add(new StoredWeeklyRota
             {
-                WeekStartIso = rotaWeekStartDate.ToString("yyyy-MM-dd"),
+                WeekStartIso = rotaWeekStartDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 Rows = legacyRotaRows.Select(CloneRow).ToList(),
                 UpdatedUtc = DateTimeOffset.UtcNow
             });
@@ -331,7 +331,7 @@ namespace ElnoLor.Components.Pages
             return $"{rotaWeekStartDate:dd MMM yyyy} to {weekEndDate:dd MMM yyyy}";
         }
 
-        private string WeekStartInputValue => rotaWeekStartDate.ToString("yyyy-MM-dd");
+        private string WeekStartInputValue => rotaWeekStartDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         private static bool TryParseIsoDate(string? value, out DateOnly date)
         {

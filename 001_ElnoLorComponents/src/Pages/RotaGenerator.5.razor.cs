@@ -385,7 +385,7 @@ namespace ElnoLor.Components.Pages
 
             // Only when the deleted week is the one on screen is the displayed rota cleared;
             // deleting another week leaves the current view alone.
-            if (string.Equals(weekKey, rotaWeekStartDate.ToString("yyyy-MM-dd"), StringComparison.Ordinal))
+            if (string.Equals(weekKey, rotaWeekStartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal))
             {
                 generatedRows = new List<GeneratedRotaRow>();
                 UpdateCoverageGrid();

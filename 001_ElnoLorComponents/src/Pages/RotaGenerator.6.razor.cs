@@ -366,7 +366,7 @@ namespace ElnoLor.Components.Pages
 
         private async Task LoadRotaForSelectedWeek(bool showStatus = true)
         {
-            var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd");
+            var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             var rotas = await localStorage.GetItemAsync<List<StoredWeeklyRota>>(WeeklyRotaStorageKey) ?? new List<StoredWeeklyRota>();
             // Saved rotas are matched by their week start date in yyyy-MM-dd text.
             var storedRota = rotas.FirstOrDefault(r => r.WeekStartIso == weekKey);

@@ -337,8 +337,8 @@ public class MyPto : LocalizedComponentBase
 
             var body = JsonSerializer.Serialize(new
             {
-                startDate = newStartDate.ToString("yyyy-MM-dd"),
-                endDate = newEndDate.ToString("yyyy-MM-dd"),
+                startDate = newStartDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                endDate = newEndDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 reason = newReason
             });
             var content = new StringContent(body, Encoding.UTF8, "application/json");
