@@ -75,8 +75,8 @@ public class RotaGeneratorTests : Support.AppContext
     public void Generating_fills_each_day_from_the_saved_staff_preferences_and_holidays()
     {
         var page = Generate();
-        // The holiday row counts as an assignment.
-        Assert.Contains("Rota generated with 5 assignments. 1 start times were adjusted by the rota rules.", page.Markup);
+        // The holiday row is no assignment.
+        Assert.Contains("Rota generated with 4 assignments. 1 start times were adjusted by the rota rules.", page.Markup);
         Click(page, "Save rota");
 
         var rows = StoredWeeks().Single(w => w.WeekStartIso == Week).Rows;
@@ -85,7 +85,7 @@ public class RotaGeneratorTests : Support.AppContext
         Assert.Equal(("Monday", "Alex", "08:00"), (rows[1].Day, rows[1].StaffName, rows[1].StartTime));
         Assert.Contains(rows, r => r is { Day: "Tuesday", StaffName: "Cy", Role: "Holiday – Trip" });
         Assert.Equal(2, rows.Count(r => r.Day == "Tuesday" && r.Role != "Holiday – Trip"));
-        Assert.Contains("Tuesday: Chef is covered 0 of 1 times.", page.Markup);
+        Assert.Contains("Tuesday: 1 of 1 Chef slots are not covered.", page.Markup);
         Assert.Contains("Eve", page.Find(".rota-modal-dialog").TextContent);
         Assert.Contains("Coverage heatmap", page.Markup);
     }

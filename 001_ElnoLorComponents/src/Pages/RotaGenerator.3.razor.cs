@@ -490,10 +490,10 @@ namespace ElnoLor.Components.Pages
             double padding, textLineHeight, minimumRowHeight, headerTextHeight, headerFontSize, bodyFontSize;
             List<PdfTableRow> tableRows;
 
-            // Shrinks the font scale by 0.06 per pass until the table body fits between the header
-            // and footer, or the scale reaches 0.5. At 0.5 the loop stops even if the rows still
-            // overflow, so the output stays one page and rows past the bottom are drawn below the
-            // footer area.
+            // Shrinks the font scale by 0.06 per pass until the table's header row and body fit
+            // between the header band and footer, or the scale reaches 0.5. At 0.5 the loop stops
+            // even if the rows still overflow, so the output stays one page and rows past the
+            // bottom are drawn below the footer area.
             while (true)
             {
                 // Each size has a floor, so at low scales the values stop shrinking. For example,
@@ -516,7 +516,7 @@ namespace ElnoLor.Components.Pages
                 // Rows are rebuilt every pass because the wrap width depends on the body font
                 // size. A smaller font fits more characters per line, so a row can need fewer
                 // lines.
-                if (totalBodyHeight <= (tableAreaTop - contentBottom) || fontScale <= 0.5)
+                if (headerTextHeight + totalBodyHeight <= (tableAreaTop - contentBottom) || fontScale <= 0.5)
                 {
                     break;
                 }

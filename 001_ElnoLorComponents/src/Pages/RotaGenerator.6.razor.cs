@@ -50,7 +50,7 @@ namespace ElnoLor.Components.Pages
                     // If several holidays cover the date, the first matching entry's reason is
                     // shown.
                     var holidayReason = staffHolidays
-                        .FirstOrDefault(h => h.CoversDate(dayDate) && h.StaffIds.Contains(holidayStaff.EmployeeID))?.Reason;
+                        .FirstOrDefault(h => h.CoversDate(dayDate) && h.StaffIds.Contains(holidayStaff.EmployeeID, StringComparer.OrdinalIgnoreCase))?.Reason;
 
                     generatedRows.Add(new GeneratedRotaRow
                     {
@@ -302,10 +302,9 @@ namespace ElnoLor.Components.Pages
                     // twice needs two people. roleCounts always holds role.Key, because every
                     // remaining role comes from requiredRoles.
                     var requiredCount = roleCounts[role.Key];
-                    // role.Count() is the number still uncovered, so this subtracts the uncovered
-                    // count from the requirement. With 3 "Cook" required and 1 uncovered, this
-                    // gives 2.
-                    var missingCount = requiredCount - role.Count();
+                    // role.Count() is the number still uncovered. With 3 "Cook" required and 1
+                    // uncovered, this gives 1.
+                    var missingCount = role.Count();
                     coverageWarnings.Add(Localizer.T("CoverageWarningRoleUncovered", Localizer.T(day), role.Key, missingCount, requiredCount));
                 }
 
@@ -356,11 +355,12 @@ namespace ElnoLor.Components.Pages
 
             UpdateCoverageGrid();
 
-            // The assignment count leaves out placeholder rows by their display names, but holiday
-            // rows are still counted.
+            // The assignment count leaves out placeholder rows by their display names, and holiday
+            // rows by their role.
             statusMessage = Localizer.T(
                 "RotaGeneratedWithAssignments",
-                generatedRows.Count(r => r.StaffName != "Unfilled" && r.StaffName != "No staff required"),
+                generatedRows.Count(r => r.StaffName != "Unfilled" && r.StaffName != "No staff required"
+                    && !(r.Role?.StartsWith("Holiday", StringComparison.OrdinalIgnoreCase) ?? false)),
                 startTimeAdjustmentMessage);
         }
 
