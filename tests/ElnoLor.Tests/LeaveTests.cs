@@ -97,6 +97,11 @@ public class LeaveTests : Support.AppContext
     {
         Storage.Set("stafflist", new List<StaffInput.Models.StaffInput> { Staff("1", "Alex", manager: true), Staff("2", "Bea") });
         var page = Render<HolidayCalendar>();
+        page.FindAll("input[type=checkbox]")[0].Change(true);
+        page.FindAll("button").First(b => b.TextContent == "Save holiday").Click();
+        Assert.Contains("Choose a start date.", page.Markup);
+        Assert.False(Storage.Items.ContainsKey("staffHolidays"));
+        page.FindAll("input[type=checkbox]")[0].Change(false);
         var month = page.Find("h2, .calendar-month-label, .holiday-month-title").TextContent;
         page.FindAll("button").First(b => b.TextContent.Contains('›')).Click();
         Assert.NotEqual(month, page.Find("h2, .calendar-month-label, .holiday-month-title").TextContent);

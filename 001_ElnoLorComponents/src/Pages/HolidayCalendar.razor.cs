@@ -958,6 +958,13 @@ public class HolidayCalendar : LocalizedComponentBase
             return;
         }
 
+        if (formStartDate == default)
+        {
+            statusMessage = Localizer.T("HolidayValidationNoStartDate");
+            statusMessageCss = "alert-warning";
+            return;
+        }
+
         // With no end date chosen, the holiday covers the start day only.
         DateOnly endDate = formEndDate == default ? formStartDate : formEndDate;
 
@@ -991,6 +998,13 @@ public class HolidayCalendar : LocalizedComponentBase
             statusMessage = Localizer.T("HolidaySaved");
             statusMessageCss = "alert-success";
             ClearForm();
+        }
+        catch
+        {
+            // A failed write takes the new entry back out, so saving the kept form again adds it
+            // only once.
+            staffHolidays.RemoveAt(staffHolidays.Count - 1);
+            throw;
         }
         finally
         {
