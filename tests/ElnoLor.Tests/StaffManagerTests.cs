@@ -112,6 +112,18 @@ public class StaffManagerTests : Support.AppContext
     }
 
     [Fact]
+    public void Bad_data_under_another_key_keeps_the_stored_staff_list()
+    {
+        Storage.Set("stafflist", new List<StaffInput.Models.StaffInput> { Alex() });
+        Storage.Items["jobRoleRequirements"] = "{\"JobRoles\":5}";
+
+        var page = Render<StaffManager>();
+
+        Assert.Contains("Alex Johnson", page.Find("tbody").TextContent);
+        Assert.Single(Storage.Get<List<StaffInput.Models.StaffInput>>("stafflist")!);
+    }
+
+    [Fact]
     public void Deleting_asks_first_and_cancel_keeps_the_member()
     {
         Storage.Set("stafflist", new List<StaffInput.Models.StaffInput> { Alex() });

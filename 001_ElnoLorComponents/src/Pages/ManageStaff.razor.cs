@@ -50,6 +50,8 @@ namespace ElnoLor.Components.Pages
         // --- State: Edit Availability ---
         bool showEditAvailability = false;
         StaffInput.Models.StaffInput? editingStaff = null;
+        // The edited record's days as they were when the availability modal opened.
+        Dictionary<string, bool>? editingStaffAvailability = null;
 
         // --- State: Edit Staff Details ---
         bool showEditStaffDetails = false;
@@ -1037,7 +1039,10 @@ namespace ElnoLor.Components.Pages
 
         private async Task AutoClearStatusAsync(int delayMs)
         {
+            // Only the message this timer was started for is cleared, so a newer one stays.
+            var message = statusMessage;
             await Task.Delay(delayMs);
+            if (statusMessage != message) return;
             statusMessage = string.Empty;
             // InvokeAsync is needed because the continuation after the delay may run off the
             // renderer's sync context.
@@ -1192,12 +1197,16 @@ namespace ElnoLor.Components.Pages
         private void ShowEditAvailability(StaffInput.Models.StaffInput staff)
         {
             editingStaff = staff;
+            editingStaffAvailability = new Dictionary<string, bool>(staff.DailyAvailability);
             showEditAvailability = true;
             StateHasChanged();
         }
 
         private void CloseEditAvailability()
         {
+            // Closing without saving puts the days back as they were when the modal opened.
+            if (editingStaff != null && editingStaffAvailability != null)
+                editingStaff.DailyAvailability = editingStaffAvailability;
             showEditAvailability = false;
             editingStaff = null;
             StateHasChanged();
@@ -1213,7 +1222,7 @@ namespace ElnoLor.Components.Pages
                     _ => e?.Value is string s && (s == "true" || s == "on")
                 };
                 // This mutates the live record in staffList directly. Closing without saving
-                // leaves the change in memory until the next save or reload.
+                // puts the days back.
                 editingStaff.DailyAvailability[day] = isAvailable;
             }
         }
@@ -1239,6 +1248,8 @@ namespace ElnoLor.Components.Pages
         private async Task SaveEditAvailability()
         {
             await SaveStaffListAsync();
+            // Saved, so closing keeps the changes.
+            editingStaffAvailability = null;
             // The name is read before CloseEditAvailability clears editingStaff.
             SetStatus(string.Format(Localizer.T("AvailabilityUpdatedFor"), editingStaff?.NewStaffName), "alert-success", true);
             CloseEditAvailability();
@@ -1324,10 +1335,15 @@ namespace ElnoLor.Components.Pages
 
         private async Task SaveEditStaffDetails()
         {
-            // A blank name makes the save a no-op with no message shown, unlike the add path,
-            // which reports the problem.
-            if (staffDetailsToEdit == null || string.IsNullOrWhiteSpace(editStaffName))
+            if (staffDetailsToEdit == null)
                 return;
+
+            // A blank name is refused with the same message as in the add path.
+            if (string.IsNullOrWhiteSpace(editStaffName))
+            {
+                SetStatus(Localizer.T("EnterStaffNameBeforeSaving"), "alert-danger", false);
+                return;
+            }
 
             // The order check runs only when both times parse. A blank or unparsable time skips
             // it, and an end that equals the start is rejected as well.
@@ -1685,11 +1701,15 @@ namespace ElnoLor.Components.Pages
                 }
                 catch (Exception ex)
                 {
-                    // Any load failure, including bad data in the other keys, discards the stored
-                    // staff list.
+                    // Bad data under "stafflist" itself discards the stored staff list. Bad data in
+                    // the other keys keeps the list that already loaded, and shows it.
                     Console.WriteLine("StaffManager load error: " + ex.Message);
-                    await localStorage.RemoveItemAsync("stafflist");
-                    staffList = new List<StaffInput.Models.StaffInput>();
+                    if (staffList.Count == 0)
+                    {
+                        await localStorage.RemoveItemAsync("stafflist");
+                        staffList = new List<StaffInput.Models.StaffInput>();
+                    }
+                    StateHasChanged();
                 }
             }
         }
