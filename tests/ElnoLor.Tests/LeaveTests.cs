@@ -180,5 +180,14 @@ public class MyShiftsTests : Support.AppContext
         var mine = page.Find(".employee-my-row");
         Assert.Contains("Alex", mine.TextContent);
         Assert.Contains("You", mine.TextContent);
+
+        // A failed load's error goes once the other view loads.
+        NetworkDown = true;
+        Act(page, () => page.FindAll("button").First(b => b.TextContent == "My shifts").Click());
+        page.WaitForAssertion(() => Assert.Contains("Could not reach the server.", page.Markup));
+        NetworkDown = false;
+        Act(page, () => page.FindAll("button").First(b => b.TextContent == "Full rota").Click());
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll(".card").Count));
+        Assert.DoesNotContain("Could not reach the server.", page.Markup);
     }
 }

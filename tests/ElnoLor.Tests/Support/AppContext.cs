@@ -31,7 +31,17 @@ public abstract class AppContext : BunitContext
             .Build();
         Services.AddElnoLor(configuration);
         Services.AddSingleton<ILocalStorageService>(Storage);
-        Services.AddHttpClient("ElnoLorApi").ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler());
+        Services.AddHttpClient("ElnoLorApi").ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler())
+            .AddHttpMessageHandler(() => new Network(this));
+    }
+
+    /// <summary>While set, every request to the server fails as it does with no connection.</summary>
+    protected bool NetworkDown { get; set; }
+
+    private sealed class Network(AppContext context) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            context.NetworkDown ? throw new HttpRequestException("No connection.") : base.SendAsync(request, cancellationToken);
     }
 
     /// <summary>Creates a business through the app's own sign-in code; returns its id.</summary>

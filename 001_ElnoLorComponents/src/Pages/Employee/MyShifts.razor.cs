@@ -177,7 +177,7 @@ public class MyShifts : LocalizedComponentBase
                         {
                             // A row whose Day is not in DayNames never lands in any cell, so the
                             // grid omits it. The My view still lists it.
-                            var cellRows = GetCellRows(week.Rows, employeeId, dayName);
+                            var cellRows = GetCellRows(week.Rows, employeeId, staffName, dayName);
                             __builder.OpenElement(70, "td");
                             if (cellRows.Count == 0)
                             {
@@ -277,8 +277,8 @@ public class MyShifts : LocalizedComponentBase
     private static IEnumerable<(string EmployeeID, string StaffName)> GetGridStaff(List<RotaRowItem> rows) =>
         rows.Select(r => (r.EmployeeID, r.StaffName)).Distinct().OrderBy(s => s.StaffName, StringComparer.OrdinalIgnoreCase);
 
-    private static List<RotaRowItem> GetCellRows(List<RotaRowItem> rows, string employeeId, string day) =>
-        rows.Where(r => r.EmployeeID == employeeId && r.Day == day).ToList();
+    private static List<RotaRowItem> GetCellRows(List<RotaRowItem> rows, string employeeId, string staffName, string day) =>
+        rows.Where(r => r.EmployeeID == employeeId && r.StaffName == staffName && r.Day == day).ToList();
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
@@ -300,12 +300,15 @@ public class MyShifts : LocalizedComponentBase
     // toggle - only the published data itself differs between the views.
     private async Task SetView(bool all)
     {
-        // Clicking the already active button does nothing and triggers no refetch.
-        if (showAll == all) return;
+        // Clicking the already active button, or either button while a load is running, does
+        // nothing and triggers no refetch, so two loads never append to the same weeks list.
+        if (showAll == all || isLoading) return;
         showAll = all;
         // Clearing first stops the previous view's weeks from mixing with the refetched ones,
-        // because LoadRotaDataAsync only appends.
+        // because LoadRotaDataAsync only appends. An earlier load's error is cleared with them, so
+        // it does not hide the refetched shifts.
         weeks.Clear();
+        errorMessage = "";
         isLoading = true;
         // Renders the loading state before the awaited fetch starts.
         StateHasChanged();

@@ -134,7 +134,7 @@ public class MobileRota : LocalizedComponentBase
                         {
                             // A cell can hold several shifts for the same person and day, and each
                             // shift gets its own block. An empty cell shows a dash.
-                            var cellRows = GetCellRows(week.Rows, staff.EmployeeID, day);
+                            var cellRows = GetCellRows(week.Rows, staff.EmployeeID, staff.StaffName, day);
                             builder.OpenElement(48, "td");
                             if (cellRows.Count == 0)
                             {
@@ -284,8 +284,8 @@ public class MobileRota : LocalizedComponentBase
     /// names in DayNames. A row whose day is spelled differently is counted for its staff member
     /// but appears in no column.
     /// </summary>
-    private static List<RotaRowItem> GetCellRows(List<RotaRowItem> rows, string employeeId, string day) =>
-        rows.Where(r => r.EmployeeID == employeeId && r.Day == day).ToList();
+    private static List<RotaRowItem> GetCellRows(List<RotaRowItem> rows, string employeeId, string staffName, string day) =>
+        rows.Where(r => r.EmployeeID == employeeId && r.StaffName == staffName && r.Day == day).ToList();
 
     private string FormatWeekLabel(string weekStart)
     {
