@@ -90,6 +90,10 @@ public class LeaveTests : Support.AppContext
         var cells = rota.FindAll("tbody tr")[0].QuerySelectorAll("td").Select(c => c.TextContent.Trim()).ToList();
         Assert.Equal("Alex", cells[0]);
         Assert.StartsWith("09:00–17:00", cells[2]);
+
+        NetworkDown = true;
+        review.Find("button.btn-outline-secondary").Click();
+        review.WaitForAssertion(() => Assert.Contains("Could not reach the server.", review.Markup));
     }
 
     [Fact]

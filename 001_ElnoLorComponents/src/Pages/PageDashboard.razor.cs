@@ -983,7 +983,7 @@ public class Dashboard : LocalizedComponentBase
             ptoRequests = JsonSerializer.Deserialize<List<PtoItem>>(json,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [];
         }
-        catch { }
+        catch { ptoStatusMessage = Localizer.T("ConnectionError"); }
         finally
         {
             isLoadingPto = false;
@@ -1016,7 +1016,7 @@ public class Dashboard : LocalizedComponentBase
                     await AddApprovedPtoToHolidaysAsync(reviewedRequest);
             }
         }
-        catch { }
+        catch { ptoStatusMessage = Localizer.T("ConnectionError"); }
         finally
         {
             isReviewingPto = false;
@@ -1171,6 +1171,12 @@ public class Dashboard : LocalizedComponentBase
             staffCostBreakdown = new List<StaffCostWithName>();
             monthlyStaffCosts = Enumerable.Range(1, 12).Select(month => new TotalStaffCostPerMonth(month, 0m)).ToList();
             yearlyStaffCost = new TotalStaffCostPerYear(0m);
+            currentWeekRows = new();
+            savedRotaRowCount = 0;
+            countedAssignmentRows = 0;
+            selectedWeekRangeLabel = null;
+            yearlySavedRotaWeekCount = 0;
+            yearlyCountedAssignmentRows = 0;
         }
         finally
         {

@@ -53,7 +53,7 @@ public partial class MobilePto : LocalizedComponentBase
             ptoRequests = JsonSerializer.Deserialize<List<PtoItem>>(body,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new();
         }
-        catch { }
+        catch { statusMessage = Localizer.T("ConnectionError"); }
         finally
         {
             isLoading = false;
@@ -87,7 +87,7 @@ public partial class MobilePto : LocalizedComponentBase
                 statusMessage = decision == "approved" ? Localizer.T("DashboardPtoRequestApproved") : Localizer.T("DashboardPtoRequestDeclined");
             }
         }
-        catch { }
+        catch { statusMessage = Localizer.T("ConnectionError"); }
         finally
         {
             // Both buttons on every card stay disabled while any review is in flight.
