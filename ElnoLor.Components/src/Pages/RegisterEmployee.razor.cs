@@ -189,8 +189,8 @@ public class RegisterEmployee : LocalizedComponentBase
         {
             // Only the trimmed business ID is checked as a GUID here; DataAnnotations alone would
             // accept any non-empty text.
-            var bid = model.BusinessId.Trim();
-            if (!Guid.TryParse(bid, out _))
+            var businessId = model.BusinessId.Trim();
+            if (!Guid.TryParse(businessId, out _))
             {
                 errorMessage = Localizer.T("RegisterEmployeeInvalidBusinessId");
                 // Returning inside try still runs finally, so the button is re-enabled after a
@@ -201,7 +201,7 @@ public class RegisterEmployee : LocalizedComponentBase
             // Identifier and name fields are trimmed before sending, while email and password go
             // exactly as typed.
             var result = await Auth.RegisterEmployeeAsync(
-                bid,
+                businessId,
                 model.EmployeeLocalId.Trim(),
                 model.DisplayName.Trim(),
                 model.Email,

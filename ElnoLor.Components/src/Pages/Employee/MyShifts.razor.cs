@@ -12,7 +12,7 @@ namespace ElnoLor.Components.Pages.Employee;
 /// Employee view of the last four published weeks. Each week is shown either as the caller's own
 /// shift list or as the full staff-by-day grid, depending on showAll.
 /// </summary>
-[LayoutAttribute(typeof(Layout.EmployeeLayout))]
+[Layout(typeof(Layout.EmployeeLayout))]
 [Route("/employee/shifts")]
 public class MyShifts : LocalizedComponentBase
 {
@@ -44,222 +44,222 @@ public class MyShifts : LocalizedComponentBase
     // no highlight).
     private string? myEmployeeLocalId;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Sequence numbers are fixed per source position, including inside loops, so the renderer
         // can diff repeated elements. Computing them at runtime would break diffing.
-        __builder.OpenComponent<PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddMarkupContent(2, "My Shifts — ElnoLor")));
-        __builder.CloseComponent();
+        builder.OpenComponent<PageTitle>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title => title.AddMarkupContent(2, "My Shifts — ElnoLor")));
+        builder.CloseComponent();
 
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "employee-page");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "employee-page");
 
         // Header: title, subtitle and the My / Rota toggle
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "d-flex align-items-start justify-content-between flex-wrap gap-2 mb-4");
-        __builder.OpenElement(8, "div");
-        __builder.OpenElement(9, "h1");
-        __builder.AddAttribute(10, "class", "h4 mb-1");
-        __builder.AddContent(11, showAll ? Localizer.T("MyShiftsFullRota") : Localizer.T("MyShiftsTitle"));
-        __builder.CloseElement();
-        __builder.OpenElement(13, "p");
-        __builder.AddAttribute(14, "class", "text-muted mb-0");
-        __builder.AddContent(15, showAll ? Localizer.T("MyShiftsFullRotaSubtitle") : Localizer.T("MyShiftsSubtitle"));
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "d-flex align-items-start justify-content-between flex-wrap gap-2 mb-4");
+        builder.OpenElement(8, "div");
+        builder.OpenElement(9, "h1");
+        builder.AddAttribute(10, "class", "h4 mb-1");
+        builder.AddContent(11, showAll ? Localizer.T("MyShiftsFullRota") : Localizer.T("MyShiftsTitle"));
+        builder.CloseElement();
+        builder.OpenElement(13, "p");
+        builder.AddAttribute(14, "class", "text-muted mb-0");
+        builder.AddContent(15, showAll ? Localizer.T("MyShiftsFullRotaSubtitle") : Localizer.T("MyShiftsSubtitle"));
+        builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.OpenElement(17, "div");
-        __builder.AddAttribute(18, "class", "btn-group");
-        __builder.AddAttribute(19, "role", "group");
-        __builder.AddAttribute(20, "aria-label", Localizer.T("MyShiftsRotaViewAriaLabel"));
-        __builder.OpenElement(21, "button");
-        __builder.AddAttribute(22, "type", "button");
-        __builder.AddAttribute(23, "class", "btn btn-sm " + (!showAll ? "btn-primary" : "btn-outline-secondary"));
-        __builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(false)));
-        __builder.AddContent(25, Localizer.T("MyShiftsTitle"));
-        __builder.CloseElement();
-        __builder.OpenElement(27, "button");
-        __builder.AddAttribute(28, "type", "button");
-        __builder.AddAttribute(29, "class", "btn btn-sm " + (showAll ? "btn-primary" : "btn-outline-secondary"));
-        __builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(true)));
-        __builder.AddContent(31, Localizer.T("MyShiftsFullRota"));
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(17, "div");
+        builder.AddAttribute(18, "class", "btn-group");
+        builder.AddAttribute(19, "role", "group");
+        builder.AddAttribute(20, "aria-label", Localizer.T("MyShiftsRotaViewAriaLabel"));
+        builder.OpenElement(21, "button");
+        builder.AddAttribute(22, "type", "button");
+        builder.AddAttribute(23, "class", "btn btn-sm " + (!showAll ? "btn-primary" : "btn-outline-secondary"));
+        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(false)));
+        builder.AddContent(25, Localizer.T("MyShiftsTitle"));
+        builder.CloseElement();
+        builder.OpenElement(27, "button");
+        builder.AddAttribute(28, "type", "button");
+        builder.AddAttribute(29, "class", "btn btn-sm " + (showAll ? "btn-primary" : "btn-outline-secondary"));
+        builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetView(true)));
+        builder.AddContent(31, Localizer.T("MyShiftsFullRota"));
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
 
         // Loading takes precedence over an error, and an error takes precedence over the
         // empty-weeks message.
         if (isLoading)
         {
-            __builder.OpenElement(32, "p");
-            __builder.AddAttribute(33, "class", "text-muted");
-            __builder.AddContent(34, Localizer.T("Loading"));
-            __builder.CloseElement();
+            builder.OpenElement(32, "p");
+            builder.AddAttribute(33, "class", "text-muted");
+            builder.AddContent(34, Localizer.T("Loading"));
+            builder.CloseElement();
         }
         else if (!string.IsNullOrEmpty(errorMessage))
         {
-            __builder.OpenElement(35, "div");
-            __builder.AddAttribute(36, "class", "alert alert-warning");
-            __builder.AddContent(37, errorMessage);
-            __builder.CloseElement();
+            builder.OpenElement(35, "div");
+            builder.AddAttribute(36, "class", "alert alert-warning");
+            builder.AddContent(37, errorMessage);
+            builder.CloseElement();
         }
         else if (weeks.Count == 0)
         {
-            __builder.OpenElement(38, "p");
-            __builder.AddAttribute(39, "class", "text-muted");
-            __builder.AddContent(40, Localizer.T("MyShiftsNoPublishedRotas"));
-            __builder.CloseElement();
+            builder.OpenElement(38, "p");
+            builder.AddAttribute(39, "class", "text-muted");
+            builder.AddContent(40, Localizer.T("MyShiftsNoPublishedRotas"));
+            builder.CloseElement();
         }
         else
         {
             foreach (var week in weeks)
             {
-                __builder.OpenElement(41, "div");
-                __builder.AddAttribute(42, "class", "card mb-3 p-3");
-                __builder.OpenElement(43, "h2");
-                __builder.AddAttribute(44, "class", "h6 mb-2 text-muted");
-                __builder.AddContent(45, Localizer.T("WeekOf", FormatWeekLabel(week.WeekStart)));
-                __builder.CloseElement();
+                builder.OpenElement(41, "div");
+                builder.AddAttribute(42, "class", "card mb-3 p-3");
+                builder.OpenElement(43, "h2");
+                builder.AddAttribute(44, "class", "h6 mb-2 text-muted");
+                builder.AddContent(45, Localizer.T("WeekOf", FormatWeekLabel(week.WeekStart)));
+                builder.CloseElement();
 
                 if (week.Rows.Count == 0)
                 {
-                    __builder.OpenElement(46, "p");
-                    __builder.AddAttribute(47, "class", "text-muted mb-0");
+                    builder.OpenElement(46, "p");
+                    builder.AddAttribute(47, "class", "text-muted mb-0");
                     // An empty week means different things per view: nobody is rostered, or only
                     // the caller is not.
-                    __builder.AddContent(48, showAll ? Localizer.T("MyShiftsNoShiftsPublished") : Localizer.T("MyShiftsNotScheduled"));
-                    __builder.CloseElement();
+                    builder.AddContent(48, showAll ? Localizer.T("MyShiftsNoShiftsPublished") : Localizer.T("MyShiftsNotScheduled"));
+                    builder.CloseElement();
                 }
                 else if (showAll)
                 {
                     // Full rota: staff rows x day columns
-                    __builder.OpenElement(49, "div");
-                    __builder.AddAttribute(50, "class", "table-responsive");
-                    __builder.OpenElement(51, "table");
-                    __builder.AddAttribute(52, "class", "table table-sm table-bordered align-middle mb-0");
-                    __builder.OpenElement(53, "thead");
-                    __builder.OpenElement(54, "tr");
-                    __builder.OpenElement(55, "th");
-                    __builder.AddContent(56, Localizer.T("StaffName"));
-                    __builder.CloseElement();
+                    builder.OpenElement(49, "div");
+                    builder.AddAttribute(50, "class", "table-responsive");
+                    builder.OpenElement(51, "table");
+                    builder.AddAttribute(52, "class", "table table-sm table-bordered align-middle mb-0");
+                    builder.OpenElement(53, "thead");
+                    builder.OpenElement(54, "tr");
+                    builder.OpenElement(55, "th");
+                    builder.AddContent(56, Localizer.T("StaffName"));
+                    builder.CloseElement();
                     foreach (var dayName in DayNames)
                     {
-                        __builder.OpenElement(57, "th");
-                        __builder.AddContent(58, Localizer.T(dayName));
-                        __builder.CloseElement();
+                        builder.OpenElement(57, "th");
+                        builder.AddContent(58, Localizer.T(dayName));
+                        builder.CloseElement();
                     }
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
 
-                    __builder.OpenElement(60, "tbody");
+                    builder.OpenElement(60, "tbody");
                     foreach (var (employeeId, staffName) in GetGridStaff(week.Rows))
                     {
                         // Parsed IDs are never null because missing values become "". So a null
                         // myEmployeeLocalId matches no row and nothing is highlighted.
                         bool isMe = employeeId == myEmployeeLocalId;
-                        __builder.OpenElement(61, "tr");
-                        __builder.AddAttribute(62, "class", isMe ? "employee-my-row" : "");
-                        __builder.OpenElement(63, "td");
-                        __builder.AddAttribute(64, "class", "fw-semibold");
-                        __builder.AddContent(65, staffName);
+                        builder.OpenElement(61, "tr");
+                        builder.AddAttribute(62, "class", isMe ? "employee-my-row" : "");
+                        builder.OpenElement(63, "td");
+                        builder.AddAttribute(64, "class", "fw-semibold");
+                        builder.AddContent(65, staffName);
                         if (isMe)
                         {
-                            __builder.OpenElement(66, "span");
-                            __builder.AddAttribute(67, "class", "badge bg-primary ms-1");
-                            __builder.AddAttribute(68, "style", "font-size:0.7rem;");
-                            __builder.AddContent(69, Localizer.T("You"));
-                            __builder.CloseElement();
+                            builder.OpenElement(66, "span");
+                            builder.AddAttribute(67, "class", "badge bg-primary ms-1");
+                            builder.AddAttribute(68, "style", "font-size:0.7rem;");
+                            builder.AddContent(69, Localizer.T("You"));
+                            builder.CloseElement();
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
 
                         foreach (var dayName in DayNames)
                         {
                             // A row whose Day is not in DayNames never lands in any cell, so the
                             // grid omits it. The My view still lists it.
                             var cellRows = GetCellRows(week.Rows, employeeId, staffName, dayName);
-                            __builder.OpenElement(70, "td");
+                            builder.OpenElement(70, "td");
                             if (cellRows.Count == 0)
                             {
-                                __builder.AddMarkupContent(71, "<span class=\"text-muted\">—</span>");
+                                builder.AddMarkupContent(71, "<span class=\"text-muted\">—</span>");
                             }
                             else
                             {
                                 foreach (var shift in cellRows)
                                 {
-                                    __builder.OpenElement(72, "div");
-                                    __builder.AddAttribute(73, "class", "mb-1");
-                                    __builder.AddContent(74, shift.StartTime);
-                                    __builder.AddMarkupContent(75, "–");
-                                    __builder.AddContent(76, shift.EndTime);
+                                    builder.OpenElement(72, "div");
+                                    builder.AddAttribute(73, "class", "mb-1");
+                                    builder.AddContent(74, shift.StartTime);
+                                    builder.AddMarkupContent(75, "–");
+                                    builder.AddContent(76, shift.EndTime);
                                     if (!string.IsNullOrEmpty(shift.Role))
                                     {
-                                        __builder.OpenElement(77, "div");
-                                        __builder.AddAttribute(78, "class", "text-muted");
-                                        __builder.AddAttribute(79, "style", "font-size:0.7rem;");
-                                        __builder.AddContent(80, shift.Role);
-                                        __builder.CloseElement();
+                                        builder.OpenElement(77, "div");
+                                        builder.AddAttribute(78, "class", "text-muted");
+                                        builder.AddAttribute(79, "style", "font-size:0.7rem;");
+                                        builder.AddContent(80, shift.Role);
+                                        builder.CloseElement();
                                     }
-                                    __builder.CloseElement();
+                                    builder.CloseElement();
                                 }
                             }
-                            __builder.CloseElement();
+                            builder.CloseElement();
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
                     }
-                    __builder.CloseElement();
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
                 else
                 {
                     // My shifts: one row per shift, ordered by day then start time
-                    __builder.OpenElement(81, "table");
-                    __builder.AddAttribute(82, "class", "table table-sm mb-0");
-                    __builder.OpenElement(83, "thead");
-                    __builder.OpenElement(84, "tr");
-                    __builder.OpenElement(85, "th");
-                    __builder.AddContent(86, Localizer.T("Day"));
-                    __builder.CloseElement();
-                    __builder.OpenElement(88, "th");
-                    __builder.AddContent(89, Localizer.T("Start"));
-                    __builder.CloseElement();
-                    __builder.OpenElement(91, "th");
-                    __builder.AddContent(92, Localizer.T("End"));
-                    __builder.CloseElement();
-                    __builder.OpenElement(94, "th");
-                    __builder.AddContent(95, Localizer.T("Role"));
-                    __builder.CloseElement();
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.OpenElement(81, "table");
+                    builder.AddAttribute(82, "class", "table table-sm mb-0");
+                    builder.OpenElement(83, "thead");
+                    builder.OpenElement(84, "tr");
+                    builder.OpenElement(85, "th");
+                    builder.AddContent(86, Localizer.T("Day"));
+                    builder.CloseElement();
+                    builder.OpenElement(88, "th");
+                    builder.AddContent(89, Localizer.T("Start"));
+                    builder.CloseElement();
+                    builder.OpenElement(91, "th");
+                    builder.AddContent(92, Localizer.T("End"));
+                    builder.CloseElement();
+                    builder.OpenElement(94, "th");
+                    builder.AddContent(95, Localizer.T("Role"));
+                    builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
 
-                    __builder.OpenElement(97, "tbody");
+                    builder.OpenElement(97, "tbody");
                     // StartTime is ordered as a plain string, so this is chronological only for
                     // zero-padded times. Ordinal comparison puts "13:00" before "9:00".
                     foreach (var shift in week.Rows.OrderBy(r => DayOrder(r.Day)).ThenBy(r => r.StartTime))
                     {
-                        __builder.OpenElement(98, "tr");
-                        __builder.OpenElement(99, "td");
-                        __builder.AddContent(100, Localizer.T(shift.Day));
-                        __builder.CloseElement();
-                        __builder.OpenElement(102, "td");
-                        __builder.AddContent(103, shift.StartTime);
-                        __builder.CloseElement();
-                        __builder.OpenElement(105, "td");
-                        __builder.AddContent(106, shift.EndTime);
-                        __builder.CloseElement();
-                        __builder.OpenElement(108, "td");
-                        __builder.AddContent(109, string.IsNullOrEmpty(shift.Role) ? "—" : shift.Role);
-                        __builder.CloseElement();
-                        __builder.CloseElement();
+                        builder.OpenElement(98, "tr");
+                        builder.OpenElement(99, "td");
+                        builder.AddContent(100, Localizer.T(shift.Day));
+                        builder.CloseElement();
+                        builder.OpenElement(102, "td");
+                        builder.AddContent(103, shift.StartTime);
+                        builder.CloseElement();
+                        builder.OpenElement(105, "td");
+                        builder.AddContent(106, shift.EndTime);
+                        builder.CloseElement();
+                        builder.OpenElement(108, "td");
+                        builder.AddContent(109, string.IsNullOrEmpty(shift.Role) ? "—" : shift.Role);
+                        builder.CloseElement();
+                        builder.CloseElement();
                     }
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>
