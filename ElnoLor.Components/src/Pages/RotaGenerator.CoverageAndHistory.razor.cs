@@ -49,7 +49,7 @@ namespace ElnoLor.Components.Pages
 
         private bool isLoading = true;
         private string statusMessage = string.Empty;
-        private System.DateOnly rotaWeekStartDate = GetDefaultWeekStart();
+        private DateOnly rotaWeekStartDate = GetDefaultWeekStart();
         private string confirmModalTitle = string.Empty;
         private string confirmModalMessage = string.Empty;
 
@@ -206,7 +206,7 @@ namespace ElnoLor.Components.Pages
             };
         }
 
-        private System.DateOnly GetDateForDay(string day)
+        private DateOnly GetDateForDay(string day)
         {
             var index = Array.IndexOf(WeekDays, day);
             // An unknown day name falls back to the week start date instead of a negative offset.
@@ -445,7 +445,7 @@ namespace ElnoLor.Components.Pages
             // Range bar shows both the start and end of the week so the user doesn't have to do the
             // +6 mental math when scanning the list (e.g. "13 Apr – 19 Apr 2026" reads better than just
             // "13 Apr 2026"). ISO storage key remains the source of truth — only the display is decorative.
-            if (!System.DateOnly.TryParseExact(
+            if (!DateOnly.TryParseExact(
                     weekStartIso,
                     "yyyy-MM-dd",
                     System.Globalization.CultureInfo.InvariantCulture,

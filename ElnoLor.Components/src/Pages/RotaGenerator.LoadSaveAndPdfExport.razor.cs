@@ -280,11 +280,11 @@ namespace ElnoLor.Components.Pages
             // One stored entry per week, keyed by the ISO start date. Removing any existing entry
             // before adding keeps a single copy per week, and the latest save wins.
             var weekKey = rotaWeekStartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-            var storedWeeks = await localStorage.GetItemAsync<List<RotaGenerator.StoredWeeklyRota>>(WeeklyRotaStorageKey)
-                ?? new List<RotaGenerator.StoredWeeklyRota>();
+            var storedWeeks = await localStorage.GetItemAsync<List<StoredWeeklyRota>>(WeeklyRotaStorageKey)
+                ?? new List<StoredWeeklyRota>();
 
             storedWeeks.RemoveAll(r => string.Equals(r.WeekStartIso, weekKey, StringComparison.Ordinal));
-            storedWeeks.Add(new RotaGenerator.StoredWeeklyRota
+            storedWeeks.Add(new StoredWeeklyRota
             {
                 WeekStartIso = weekKey,
                 Rows = generatedRows.Select(CloneRow).ToList(),

@@ -12,7 +12,6 @@ namespace ElnoLor.Components.Pages
 {
     public partial class RotaGenerator : LocalizedComponentBase
     {
-        // ── Actions ──────────────────────────────────────────────────────────
         private static List<string> WrapPdfCellText(string text, double cellWidth, double padding, double approxCharacterWidth)
         {
             // Blank cells show "-" instead of an empty line.
@@ -39,7 +38,7 @@ namespace ElnoLor.Components.Pages
                     continue;
                 }
 
-                var currentLine = new System.Text.StringBuilder();
+                var currentLine = new StringBuilder();
                 foreach (var word in words)
                 {
                     // The candidate line is measured with its joining space before anything is
@@ -164,7 +163,7 @@ namespace ElnoLor.Components.Pages
 
         private static Encoding GetPdfTextEncoding() => Encoding.Latin1;
 
-        private static void AppendPdfHeaderRow(System.Text.StringBuilder builder, double xStart, double yTop, double height, IReadOnlyList<double> widths, IReadOnlyList<string> labels, double headerFontSize)
+        private static void AppendPdfHeaderRow(StringBuilder builder, double xStart, double yTop, double height, IReadOnlyList<double> widths, IReadOnlyList<string> labels, double headerFontSize)
         {
             var x = xStart;
             for (var i = 0; i < widths.Count; i++)
@@ -180,12 +179,12 @@ namespace ElnoLor.Components.Pages
                 AppendPdfBorderedCell(builder, x, yTop, cellWidth, height, 0.5, (0.2, 0.25, 0.4));
 
                 // Draw header text clearly visible on dark header
-                AppendPdfText(builder, "F2", headerFontSize, x + 5, yTop - System.Math.Max(11, height - 9), labels[i], (1, 1, 1));
+                AppendPdfText(builder, "F2", headerFontSize, x + 5, yTop - Math.Max(11, height - 9), labels[i], (1, 1, 1));
                 x += cellWidth;
             }
         }
 
-        private static void AppendPdfLine(System.Text.StringBuilder builder, double x1, double y1, double x2, double y2, double lineWidth, (double r, double g, double b) color)
+        private static void AppendPdfLine(StringBuilder builder, double x1, double y1, double x2, double y2, double lineWidth, (double r, double g, double b) color)
         {
             builder.AppendLine($"{PdfNumber(color.r)} {PdfNumber(color.g)} {PdfNumber(color.b)} RG");
             builder.AppendLine($"{PdfNumber(lineWidth)} w");
@@ -195,7 +194,7 @@ namespace ElnoLor.Components.Pages
             builder.AppendLine("0 0 0 RG");
         }
 
-        private static void AppendPdfBorderedCell(System.Text.StringBuilder builder, double x, double yTop, double width, double height, double lineWidth, (double r, double g, double b)? strokeColor = null)
+        private static void AppendPdfBorderedCell(StringBuilder builder, double x, double yTop, double width, double height, double lineWidth, (double r, double g, double b)? strokeColor = null)
         {
             var y = yTop - height;
             if (strokeColor.HasValue)
@@ -211,7 +210,7 @@ namespace ElnoLor.Components.Pages
             }
         }
 
-        private static void AppendPdfFilledCell(System.Text.StringBuilder builder, double x, double yTop, double width, double height, double red, double green, double blue)
+        private static void AppendPdfFilledCell(StringBuilder builder, double x, double yTop, double width, double height, double red, double green, double blue)
         {
             var y = yTop - height;
             // q/Q restores the earlier fill colour after the rectangle.
@@ -221,7 +220,7 @@ namespace ElnoLor.Components.Pages
             builder.AppendLine("Q");
         }
 
-        private static void AppendPdfText(System.Text.StringBuilder builder, string fontName, double size, double x, double y, string text, (double r, double g, double b)? color = null)
+        private static void AppendPdfText(StringBuilder builder, string fontName, double size, double x, double y, string text, (double r, double g, double b)? color = null)
         {
             builder.AppendLine("BT");
             builder.AppendLine($"/{fontName} {PdfNumber(size)} Tf");
