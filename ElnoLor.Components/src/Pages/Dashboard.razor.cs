@@ -1486,8 +1486,7 @@ public class Dashboard : LocalizedComponentBase
             else
             {
                 var staffList = await localStorage.GetItemAsync<List<StaffInput.Models.StaffInput>>("stafflist") ?? new();
-                var rotaRows = currentWeekRows;
-                excelContent = GenerateExcelFile(staffList, rotaRows);
+                excelContent = GenerateExcelFile(staffList, currentWeekRows);
                 fileName = $"rota_export_{rotaDate:yyyy-MM-dd}.xlsx";
             }
 
@@ -1721,7 +1720,7 @@ public class Dashboard : LocalizedComponentBase
     {
         try
         {
-            var (savedPath, usedPicker) = await SaveFileWithPickerAsync(fileName, content);
+            var (savedPath, fellBackToDocumentsDirectory) = await SaveFileWithPickerAsync(fileName, content);
 
             if (string.IsNullOrWhiteSpace(savedPath))
             {
@@ -1729,7 +1728,7 @@ public class Dashboard : LocalizedComponentBase
                 return;
             }
 
-            dashboardStatusMessage = usedPicker
+            dashboardStatusMessage = fellBackToDocumentsDirectory
                 ? Localizer.T("SavePickerUnavailableExcelSavedTo", new object[] { savedPath })
                 : Localizer.T("ExcelExportSavedTo", new object[] { savedPath });
         }
@@ -1742,7 +1741,7 @@ public class Dashboard : LocalizedComponentBase
         }
     }
 
-    private static async Task<(string? SavedPath, bool UsedPicker)> SaveFileWithPickerAsync(string fileName, byte[] content)
+    private static async Task<(string? SavedPath, bool FellBackToDocumentsDirectory)> SaveFileWithPickerAsync(string fileName, byte[] content)
     {
         var tempPath = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, fileName);
         // The picker exports a copy of an existing file, so the bytes are written to the cache
@@ -1804,7 +1803,7 @@ public class Dashboard : LocalizedComponentBase
         // This waits until the picker returns a path or is cancelled. A null path means the export
         // was cancelled.
         var selectedPath = await tcs.Task;
-        // UsedPicker is true only when the file landed in MyDocuments, which is where both
+        // FellBackToDocumentsDirectory is true only when the file landed in MyDocuments, which is where both
         // fallback paths write. A file the user saved through the picker to another folder reports
         // false.
         var savedToDocuments = !string.IsNullOrWhiteSpace(selectedPath) &&

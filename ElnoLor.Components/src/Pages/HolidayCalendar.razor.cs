@@ -278,11 +278,9 @@ public class HolidayCalendar : LocalizedComponentBase
         // GetCalendarCells relies on that for its weekday offset.
         viewMonth = new DateOnly(today.Year, today.Month, 1);
 
-        List<StaffInput.Models.StaffInput>? rawStaff = await localStorage.GetItemAsync<List<StaffInput.Models.StaffInput>>("stafflist");
-        staffList = rawStaff ?? [];
+        staffList = await localStorage.GetItemAsync<List<StaffInput.Models.StaffInput>>("stafflist") ?? [];
 
-        List<HolidayEntry.Models.HolidayEntry>? raw = await localStorage.GetItemAsync<List<HolidayEntry.Models.HolidayEntry>>(StorageKey);
-        staffHolidays = raw ?? [];
+        staffHolidays = await localStorage.GetItemAsync<List<HolidayEntry.Models.HolidayEntry>>(StorageKey) ?? [];
 
         // Each step writes to local storage only when it actually changed the list.
         await PruneOldHolidaysAsync();
@@ -754,7 +752,7 @@ public class HolidayCalendar : LocalizedComponentBase
     private IEnumerable<DateOnly?> GetCalendarCells()
     {
         // Monday = 0, Tuesday = 1 ... Sunday = 6
-        int startOffset = (int)viewMonth.DayOfWeek == 0 ? 6 : (int)viewMonth.DayOfWeek - 1;
+        int startOffset = viewMonth.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)viewMonth.DayOfWeek - 1;
 
         for (int i = 0; i < startOffset; i++)
         {
