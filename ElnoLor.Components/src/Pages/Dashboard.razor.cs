@@ -1803,9 +1803,9 @@ public class Dashboard : LocalizedComponentBase
         // This waits until the picker returns a path or is cancelled. A null path means the export
         // was cancelled.
         var selectedPath = await tcs.Task;
-        // FellBackToDocumentsDirectory is true only when the file landed in MyDocuments, which is where both
-        // fallback paths write. A file the user saved through the picker to another folder reports
-        // false.
+        // FellBackToDocumentsDirectory is true only when the file landed in MyDocuments, which is
+        // where both fallback paths write. A file the user saved through the picker to another
+        // folder reports false.
         var savedToDocuments = !string.IsNullOrWhiteSpace(selectedPath) &&
             string.Equals(Path.GetDirectoryName(selectedPath), Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), StringComparison.OrdinalIgnoreCase);
 
